@@ -1,0 +1,71 @@
+using System.Data.SqlClient;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.WebControls;
+using Microsoft.SharePoint.WebPartPages;
+using BlogWiki.Poc.Common;
+
+namespace BlogWiki.Poc.TimeJob
+{
+    /// <summary>
+    /// Feature receiver that registers the daily statistics timer job on the web application of the
+    /// site it is activated on.
+    /// </summary>
+    public class BlogStatistic : SPFeatureReceiver
+    {
+        /// <summary>
+        /// Job name used both to find an existing job and to create a new one, so exactly one job
+        /// with this name stays registered.
+        /// </summary>
+        const string PROFILER_RUNFIRST = "BlogStatisticsSumTimeJob";
+
+        public override void FeatureActivated(SPFeatureReceiverProperties properties)
+        {
+            SPSite site = properties.Feature.Parent as SPSite;
+
+            // make sure the job isn't already registered
+            foreach (SPJobDefinition job in site.WebApplication.JobDefinitions)
+            {
+                // Deletes any job left over from an earlier activation, so activating again never
+                // leaves two copies running.
+                if (job.Name == PROFILER_RUNFIRST)
+                    job.Delete();
+            }
+
+            // install the job
+            BlogStatisticJob runRuntwiceJob = new BlogStatisticJob(PROFILER_RUNFIRST, site.WebApplication);
+            // Fires every 30 minutes, between seconds 5 and 59 of the minute. Execute returns at
+            // once except in the configured hour, so real work happens at most twice a day, in
+            // that one hour.
+            SPMinuteSchedule schedule1 = new SPMinuteSchedule();
+            schedule1.BeginSecond = 5;
+            schedule1.EndSecond = 59;
+            schedule1.Interval = 30;
+            runRuntwiceJob.Schedule = schedule1;
+            runRuntwiceJob.Schedule = schedule1;
+            runRuntwiceJob.Update();
+        }
+
+        public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
+        {
+            SPSite site = properties.Feature.Parent as SPSite;
+
+            // remove the scheduled job
+            foreach (SPJobDefinition job in site.WebApplication.JobDefinitions)
+            {
+                // Only jobs with this exact name are removed. Other jobs on the web application
+                // are not touched.
+                if (job.Name == PROFILER_RUNFIRST)
+                    job.Delete();
+            }
+        }
+
+        public override void FeatureInstalled(SPFeatureReceiverProperties properties)
+        {
+        }
+
+        public override void FeatureUninstalling(SPFeatureReceiverProperties properties)
+        {
+        }
+    }
+}
