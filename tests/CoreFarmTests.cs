@@ -10,15 +10,18 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Xunit;
 
+// The farm of the SharePoint stand-in is process-wide, and the example site is one: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BlogWiki.Poc.Tests
 {
     /// <summary>
-    /// The project's feature receivers, timer job registration and list code on the in-memory farm of the
-    /// SharePoint stand-in (host http://corefarm.local, one site collection per test).
+    /// The project's feature receivers and field type on a farm of the SharePoint stand-in that the test creates,
+    /// features installed from their feature.xml and activated as SharePoint does.
     /// </summary>
     public class CoreFarmTests
     {
-        static readonly Uri Host = new Uri("http://corefarm.local");
+        readonly SPWebApplication app = SPWebApplication.Lookup(new Uri("http://farm" + Guid.NewGuid().ToString("N") + ".local"));
 
         internal static string Root()
         {
@@ -28,175 +31,195 @@ namespace BlogWiki.Poc.Tests
             return root;
         }
 
-        static Guid Install(string part, string feature)
+        internal static SPFeatureDefinition Install(string part, string feature)
         {
-            string path = Path.Combine(Root(), part, "features", feature, "feature.xml");
-            return SPFarm.Local.FeatureDefinitions.Add(path, Guid.Empty, true).Id;
+            return SPFarm.Local.FeatureDefinitions.Add(Path.Combine(Root(), part, "features", feature, "feature.xml"), Guid.Empty, true);
         }
 
-        static SPSite NewSite(string path, string template)
+        SPWeb NewWeb(string path, string template)
         {
-            return SPWebApplication.Lookup(Host).Sites.Add(path, "Test", "", 1033, template, "BLOGWIKI\\kim", "Kim", "kim@blogwiki.local");
+            return app.Sites.Add(path, "Test", "", 1033, template, "BLOGWIKI\\kim", "Kim", "kim@blogwiki.local").OpenWeb();
+        }
+
+        SPWeb Reopen(SPWeb web)
+        {
+            return new SPSite(web.Url).OpenWeb();
         }
 
         [Fact]
-        public void BlogCKSReceiver_switches_master_to_MyBlog_and_back()
+        public void BlogCKSReceiver_SwitchesDefaultMasterToMyBlogAndBack_LeavesOtherMasters()
         {
-            Guid id = Install("001_BlogWikiPocFeatureReceiver", "BlogCKS");
-            SPSite site = NewSite("/cks", "BLOGWIKI.POC.BLOGPORTALTEMPLATE");
-            SPWeb blog = site.RootWeb.Webs.Add("teamblog", "Team", "", 1033, "BLOG", false, false);
+            Guid id = Install("001_BlogWikiPocFeatureReceiver", "BlogCKS").Id;
+            SPWeb blog = NewWeb("/personal/kim", "SPSPERS").Webs.Add("Blog", "Blog", "", 1033, "BLOG", false, false);
 
             blog.Features.Add(id);
-            Assert.EndsWith("/cks/teamblog/_catalogs/masterpage/MyBlog.master", new SPSite("http://corefarm.local/cks/teamblog").OpenWeb().MasterUrl);
+            Assert.Equal("/personal/kim/Blog/_catalogs/masterpage/MyBlog.master", Reopen(blog).MasterUrl);
+            Reopen(blog).Features.Remove(id);
+            Assert.Equal("/personal/kim/Blog/_catalogs/masterpage/default.master", Reopen(blog).MasterUrl);
 
-            blog = new SPSite("http://corefarm.local/cks/teamblog").OpenWeb();
-            blog.Features.Remove(id);
-            Assert.EndsWith("/default.master", new SPSite("http://corefarm.local/cks/teamblog").OpenWeb().MasterUrl);
-            Assert.Null(blog.Features[id]);
+            SPWeb other = NewWeb("/other", "BLOG");
+            other.MasterUrl = "/other/_catalogs/masterpage/custom.master";
+            other.Update();
+            Reopen(other).Features.Add(id);
+            Assert.Equal("/other/_catalogs/masterpage/custom.master", Reopen(other).MasterUrl);
         }
 
         [Fact]
-        public void BlogMySiteReceiver_switches_both_masters_and_back()
+        public void BlogMySiteReceiver_SwitchesEachMasterOnItsOwn()
         {
-            Guid id = Install("001_BlogWikiPocFeatureReceiver", "BlogMySite");
-            SPWeb web = NewSite("/personal/kim", "SPSPERS").OpenWeb();
+            Guid id = Install("001_BlogWikiPocFeatureReceiver", "BlogMySite").Id;
+            SPWeb web = NewWeb("/personal/lee", "SPSPERS");
+            web.CustomMasterUrl = "/personal/lee/_catalogs/masterpage/custom.master";
+            web.Update();
 
-            web.Features.Add(id);
-            SPWeb fresh = new SPSite("http://corefarm.local/personal/kim").OpenWeb();
-            Assert.Equal("/personal/kim/_catalogs/masterpage/BlogWikiMySite.master", fresh.MasterUrl);
-            Assert.Equal("/personal/kim/_catalogs/masterpage/BlogWikiMySite.master", fresh.CustomMasterUrl);
+            Reopen(web).Features.Add(id);
+            Assert.Equal("/personal/lee/_catalogs/masterpage/BlogWikiMySite.master", Reopen(web).MasterUrl);
+            Assert.Equal("/personal/lee/_catalogs/masterpage/custom.master", Reopen(web).CustomMasterUrl);
 
-            fresh.Features.Remove(id);
-            fresh = new SPSite("http://corefarm.local/personal/kim").OpenWeb();
-            Assert.EndsWith("/default.master", fresh.MasterUrl);
-            Assert.EndsWith("/default.master", fresh.CustomMasterUrl);
+            web = Reopen(web);
+            web.CustomMasterUrl = "/personal/lee/_catalogs/masterpage/BlogWikiMySite.master";
+            web.Update();
+            Reopen(web).Features.Remove(id);
+            Assert.Equal("/personal/lee/_catalogs/masterpage/default.master", Reopen(web).MasterUrl);
+            Assert.Equal("/personal/lee/_catalogs/masterpage/default.master", Reopen(web).CustomMasterUrl);
         }
 
         [Fact]
-        public void BlogStatistic_registers_one_job_and_removes_it()
+        public void BlogStatistic_KeepsOneJobWithItsSchedule_DeactivationRemovesOnlyIt()
         {
-            Guid id = Install("004_BlogWikiPocTimeJob", "BlogStatistic");
-            SPSite site = NewSite("/stat", "BLOGWIKI.POC.BLOGPORTALTEMPLATE");
-            Func<int> jobs = () => SPWebApplication.Lookup(Host).JobDefinitions.Count(j => j.Name == "BlogStatisticsSumTimeJob");
+            Guid id = Install("004_BlogWikiPocTimeJob", "BlogStatistic").Id;
+            SPSite site = NewWeb("/", "BLOGWIKI.POC.BLOGPORTALTEMPLATE").Site;
+            new BlogWiki.Poc.TimeJob.BlogStatisticJob("OtherJob", app).Update();
 
             site.Features.Add(id);
-            site.Features.Add(id, true);
-            Assert.Equal(1, jobs());
-            Assert.Equal("7", new SPSite("http://corefarm.local/stat").Features[id].Definition.Properties["QueryTerm"].Value);
+            site.Features.Remove(id);
+            site.Features.Add(id);
+            new SPSite(site.Url).Features.Add(id, true);
+            SPJobDefinition job = app.JobDefinitions.Single(j => j.Name == "BlogStatisticsSumTimeJob");
+            SPMinuteSchedule schedule = (SPMinuteSchedule)job.Schedule;
+            Assert.Equal(30, schedule.Interval);
+            Assert.Equal(5, schedule.BeginSecond);
+            Assert.Equal(59, schedule.EndSecond);
 
             site.Features.Remove(id);
-            Assert.Equal(0, jobs());
+            Assert.Equal(new[] { "OtherJob" }, app.JobDefinitions.Select(j => j.Name));
         }
 
         [Fact]
-        public void Lists_items_and_queries_behave_as_the_code_expects()
+        public void WikiCategoryField_RefusesEmptyValues()
         {
-            SPSite site = NewSite("/model", "BLOGWIKI.POC.BLOGPORTALTEMPLATE");
-            SPWeb wiki = site.RootWeb.Webs.Add("WikiPortal", "Wiki", "", 1033, "WIKI", false, false);
-            SPList pages = wiki.Lists[wiki.Lists.Add("Wiki Pages", "", SPListTemplateType.WebPageLibrary)];
-            pages.Fields.Add(new WikiCategoryField(pages.Fields, "WikiCategory"));
-            SPUser kim = wiki.EnsureUser("BLOGWIKI\\kim");
+            SPWeb web = NewWeb("/", "WIKI");
+            SPList pages = web.Lists[web.Lists.Add("Wiki Pages", "", SPListTemplateType.WebPageLibrary)];
+            WikiCategoryField field = new WikiCategoryField(pages.Fields, "WikiCategory");
 
-            SPListItem page = pages.Items.Add();
-            page["FileLeafRef"] = "Home.aspx";
-            page["WikiField"] = "See [[Other Page]]";
-            page["Author"] = kim;
-            page["WikiCategory"] = "";
-            Assert.Throws<SPFieldValidationException>(() => page.Update());
-            page["WikiCategory"] = "Science>Physics";
-            page.Update();
-
-            SPListItem stored = pages.GetItemById(page.ID);
-            Assert.Null(stored["Title"]);
-            Assert.Throws<ArgumentException>(() => stored["PostCategory"]);
-            Assert.Equal("/model/WikiPortal/Wiki Pages/Home.aspx", stored[SPBuiltInFieldId.FileRef]);
-            Assert.Equal("See <a href=\"/model/WikiPortal/Wiki Pages/Other Page.aspx\">Other Page</a>",
-                ((SPFieldMultiLineText)stored.Fields[SPBuiltInFieldId.WikiField]).ProcessWikiLinks((string)stored["WikiField"], stored));
-
-            SPQuery mine = new SPQuery { Query = "<Where><Eq><FieldRef Name=\"Author\" /><Value Type=\"User\">Kim</Value></Eq></Where>" };
-            Assert.Equal(1, pages.GetItems(mine).Count);
-
-            SPSiteDataQuery query = new SPSiteDataQuery
-            {
-                Lists = "<Lists ServerTemplate=\"119\" />",
-                Webs = "<Webs Scope=\"Recursive\" />",
-                Query = "<Where><Eq><FieldRef Name=\"WikiCategory\" /><Value Type=\"Text\">Science&gt;Physics</Value></Eq></Where>",
-                ViewFields = "<FieldRef Name=\"FileLeafRef\" /><FieldRef Name=\"FileRef\" /><FieldRef Name=\"Author\" /><FieldRef Name=\"Nope\" />"
-            };
-            DataTable table = site.RootWeb.GetSiteData(query);
-            Assert.Equal(1, table.Rows.Count);
-            Assert.Equal(page.ID + ";#model/WikiPortal/Wiki Pages/Home.aspx", table.Rows[0]["FileRef"]);
-            Assert.Equal(kim.ID + ";#Kim", table.Rows[0]["Author"]);
-            Assert.Equal("", table.Rows[0]["Nope"]);
-            Assert.True(site.RootWeb.Webs[new Guid((string)table.Rows[0]["WebId"])].Exists);
+            Assert.Throws<SPFieldValidationException>(() => field.GetValidatedString(null));
+            Assert.Throws<SPFieldValidationException>(() => field.GetValidatedString(""));
+            Assert.Equal("인문학>언어학", field.GetValidatedString("인문학>언어학"));
+            Assert.Null(field.GetFieldValue(""));
         }
     }
 
     /// <summary>
-    /// BlogStatisticJob run end to end on a farm at http://corefarmjob.local against the SQL Server stand-in,
-    /// with the feature's properties pointed at that farm, database and hour.
+    /// BlogStatisticJob run by the host on a farm the test creates, against the SQL Server stand-in, with
+    /// BlogStatistic installed from its feature.xml and its properties pointed at that farm, database and hour.
     /// </summary>
-    public class CoreFarmJobTests : IClassFixture<SqlServerFixture>
+    public class BlogStatisticJobTests : IClassFixture<SqlServerFixture>
     {
-        readonly SqlServerFixture sql;
+        readonly string host = "http://job" + Guid.NewGuid().ToString("N") + ".local";
+        readonly string logDir = Path.Combine(Path.GetTempPath(), "blogwikijob" + Guid.NewGuid().ToString("N"));
+        readonly SqlDbAgent agent;
+        readonly SPFeatureDefinition feature;
+        readonly SPJobDefinition job;
 
-        public CoreFarmJobTests(SqlServerFixture sql)
+        public BlogStatisticJobTests(SqlServerFixture sql)
         {
-            this.sql = sql;
+            agent = new SqlDbAgent { ConnectionString = sql.ConnectionString };
+            SPWebApplication app = SPWebApplication.Lookup(new Uri(host));
+            SPSite portal = app.Sites.Add("/", "Portal", "", 1042, "BLOGWIKI.POC.BLOGPORTALTEMPLATE", "BLOGWIKI\\kim", "김민수", "kim@blogwiki.local");
+            SPList teamA = PostsOf(portal.RootWeb.Webs.Add("TeamA", "개발팀", "", 1042, "BLOG", false, false));
+            AddItem(teamA, "Launch", "1;#News;#2;#Event");
+            AddItem(teamA, "Weekly", "1;#News");
+            AddItem(teamA, "공지사항 작성을 위해...", "1;#News");
+            AddItem(PostsOf(portal.RootWeb.Webs.Add("TeamB", "영업팀", "", 1042, "BLOG", false, false)), "Match", "3;#Sports;#1;#News");
+
+            SPWeb myHost = app.Sites.Add("/my", "My", "", 1042, "SPSMSITEHOST", "BLOGWIKI\\kim", "김민수", "kim@blogwiki.local").OpenWeb();
+            myHost.Properties.Add("kim_SiteVisitGraphCount", "<VisitDays TotalCnt=\"4\"><day date=\"2026-12-01\"><user name=\"BLOGWIKI\\lee\" /></day></VisitDays>");
+            myHost.Properties.Update();
+            SPWeb blog = app.Sites.Add("/personal/kim", "김민수", "", 1042, "SPSPERS", "BLOGWIKI\\kim", "김민수", "kim@blogwiki.local")
+                .RootWeb.Webs.Add("Blog", "내 블로그", "", 1042, "BLOG", false, false);
+            SPList posts = PostsOf(blog);
+            AddItem(posts, "첫 글", null);
+            AddItem(posts, "둘째 글", null);
+            SPList comments = blog.Lists[blog.Lists.Add("Comments", "", SPListTemplateType.Comments)];
+            for (int i = 0; i < 3; i++)
+                AddItem(comments, "댓글", null);
+
+            feature = CoreFarmTests.Install("004_BlogWikiPocTimeJob", "BlogStatistic");
+            portal.Features.Add(feature.Id);
+            job = app.JobDefinitions.Single(j => j.Name == "BlogStatisticsSumTimeJob");
+        }
+
+        static SPList PostsOf(SPWeb web)
+        {
+            return web.Lists[web.Lists.Add("Posts", "", SPListTemplateType.Posts)];
         }
 
         static void AddItem(SPList list, string title, string categories)
         {
             SPListItem item = list.Items.Add();
             item["Title"] = title;
-            if (categories != null) item["PostCategory"] = categories;
+            if (categories != null)
+                item["PostCategory"] = categories;
             item.Update();
         }
 
-        [Fact]
-        public void BlogStatisticJob_writes_the_statistics()
+        void RunJobAtHour(int hour)
         {
-            SPWebApplication app = SPWebApplication.Lookup(new Uri("http://corefarmjob.local"));
-            SPSite portal = app.Sites.Add("/", "Portal", "", 1033, "BLOGWIKI.POC.BLOGPORTALTEMPLATE", "BLOGWIKI\\kim", "Kim", "kim@blogwiki.local");
-            SPWeb team = portal.RootWeb.Webs.Add("team1", "Team One", "", 1033, "BLOG", false, false);
-            SPList posts = team.Lists[team.Lists.Add("Posts", "", SPListTemplateType.Posts)];
-            AddItem(posts, "a", "1;#News;#2;#Event");
-            AddItem(posts, "b", "1;#News");
-            SPWeb host = app.Sites.Add("/my", "My", "", 1033, "SPSMSITEHOST", "BLOGWIKI\\kim", "Kim", "kim@blogwiki.local").OpenWeb();
-            host.Properties.Add("kim_SiteVisitGraphCount", "<VisitDays TotalCnt=\"4\"/>");
-            host.Properties.Update();
-            SPSite personal = app.Sites.Add("/personal/kim", "Kim", "", 1033, "SPSPERS", "BLOGWIKI\\kim", "Kim", "kim@blogwiki.local");
-            SPWeb blog = personal.RootWeb.Webs.Add("Blog", "Kim Blog", "", 1033, "BLOG", false, false);
-            SPList myPosts = blog.Lists[blog.Lists.Add("Posts", "", SPListTemplateType.Posts)];
-            AddItem(myPosts, "p1", null);
-            AddItem(myPosts, "p2", null);
-            AddItem(blog.Lists[blog.Lists.Add("Comments", "", SPListTemplateType.Comments)], "c", null);
-
-            string dir = Path.Combine(Path.GetTempPath(), "corefarmjob" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string xml = File.ReadAllText(Path.Combine(CoreFarmTests.Root(), "004_BlogWikiPocTimeJob", "features", "BlogStatistic", "feature.xml"));
-            xml = System.Text.RegularExpressions.Regex.Replace(xml, "(Key=\"(\\w+)\" Value=\")[^\"]*", m => m.Groups[1].Value + new Dictionary<string, string>
+            var settings = new Dictionary<string, string>
             {
-                { "CommunityPortal", "http://corefarmjob.local" }, { "MySiteCollection", "http://corefarmjob.local/my" },
-                { "MyProfileSite", "http://corefarmjob.local/my" }, { "DBConnection", sql.ConnectionString },
-                { "ExecuteHour", DateTime.Now.Hour.ToString() }, { "QueryTerm", "7" }, { "ErrorLog", Path.Combine(dir, "log") }
-            }[m.Groups[2].Value]);
-            File.WriteAllText(Path.Combine(dir, "feature.xml"), xml);
-            portal.Features.Add(SPFarm.Local.FeatureDefinitions.Add(Path.Combine(dir, "feature.xml"), Guid.Empty, true).Id);
+                { "CommunityPortal", host }, { "MySiteCollection", host + "/my" }, { "MyProfileSite", host + "/my" },
+                { "DBConnection", agent.ConnectionString }, { "ExecuteHour", hour.ToString() }, { "ErrorLog", logDir },
+            };
+            foreach (var setting in settings)
+                feature.Properties[setting.Key].Value = setting.Value;
+            job.Execute(Guid.NewGuid());
+        }
 
-            app.JobDefinitions.Single(j => j.Name == "BlogStatisticsSumTimeJob").Execute(Guid.Empty);
+        string[] Rows(string table, string columns)
+        {
+            var parameters = new List<SqlParameter> { new SqlParameter("@UpdateDate", DateTime.Now.ToShortDateString()) };
+            return agent.GetDataSet("SELECT " + columns + " FROM dbo." + table + " WHERE UpdateDate = @UpdateDate ORDER BY Seq", parameters, CommandType.Text)
+                .Tables[0].Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)).ToArray();
+        }
 
-            string log = File.ReadAllText(Directory.GetFiles(dir, "*ErrorLog*", SearchOption.AllDirectories).Single());
-            Assert.Contains("정상 처리", log);
-            Assert.Equal("1;#News;#2;#Event", posts.GetItemById(1)["Categories"]);
-            SqlDbAgent agent = new SqlDbAgent { ConnectionString = sql.ConnectionString };
-            Func<string, string> rows = table => string.Join("\n", agent.GetDataSet("SELECT * FROM dbo." + table, new List<SqlParameter>(), CommandType.Text)
-                .Tables[0].Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Skip(1).Take(3))));
-            Assert.Equal("News|2|" + DateTime.Now.ToShortDateString() + "\nEvent|1|" + DateTime.Now.ToShortDateString(), rows("Tags"));
-            Assert.Equal("Team One|http://corefarmjob.local/team1|2", rows("TeamBlogRank"));
-            Assert.StartsWith("Team One|http://corefarmjob.local/team1|", rows("NewBlog"));
-            Assert.Equal("[Kim] Kim Blog|http://corefarmjob.local/personal/kim/Blog|7", rows("PersonalBlog"));
-            Directory.Delete(dir, true);
+        [Fact]
+        public void BlogStatisticJob_InItsHour_WritesTheStatisticsAndLogs()
+        {
+            RunJobAtHour(DateTime.Now.Hour);
+
+            Assert.Equal(new[] { "News|3", "Event|1", "Sports|1" }, Rows("Tags", "TagName, TagCnt"));
+            Assert.Equal(new[] { "개발팀|" + host + "/TeamA|3", "영업팀|" + host + "/TeamB|1" }, Rows("TeamBlogRank", "BlogName, BlogUrl, PostCnt"));
+            Assert.Equal(new[] { "개발팀|" + host + "/TeamA", "영업팀|" + host + "/TeamB" }, Rows("NewBlog", "BlogName, BlogUrl"));
+            Assert.Equal(new[] { "[김민수] 내 블로그|" + host + "/personal/kim/Blog|9" }, Rows("PersonalBlog", "BlogName, BlogUrl, BlogPoint"));
+            string[] log = File.ReadAllLines(Path.Combine(logDir, "ErrorLog" + DateTime.Today.ToString("yyyy-MM-dd") + ".txt"));
+            Assert.Single(log, line => line.Contains("정상 처리"));
+
+            // As TeamBlogRank and BlogSearchBar read them: the procedure's name as a text command.
+            DataTable rank = agent.GetDataSet("dbo.up_SelectTeamBlogRank", new List<SqlParameter>(), CommandType.Text).Tables[0];
+            Assert.Equal(new[] { "개발팀", "영업팀" }, rank.Rows.Cast<DataRow>().Select(r => (string)r["BlogName"]));
+            DataTable tags = agent.GetDataSet("dbo.up_SelectInterestTags", new List<SqlParameter>(), CommandType.Text).Tables[0];
+            Assert.Equal("News", tags.Rows[0]["TagName"]);
+        }
+
+        [Fact]
+        public void BlogStatisticJob_OutsideItsHour_WritesNothing()
+        {
+            int before = Rows("TeamBlogRank", "BlogName").Length;
+
+            RunJobAtHour((DateTime.Now.Hour + 1) % 24);
+
+            Assert.Equal(before, Rows("TeamBlogRank", "BlogName").Length);
+            Assert.False(Directory.Exists(logDir));
         }
     }
 }

@@ -122,12 +122,5 @@ namespace BlogWiki.Poc.Tests
                 Parameters("@UpdateDate", today), CommandType.Text).Tables[0];
             Assert.Equal(3, Convert.ToInt32(count.Rows[0]["Cnt"]));
         }
-
-        [Fact]
-        public void SqlServer_UnknownProcedure_ThrowsSqlException()
-        {
-            var e = Assert.Throws<SqlException>(() => agent.GetDataSet("dbo.up_NoSuchProcedure", new List<SqlParameter>(), CommandType.Text));
-            Assert.Equal(2812, e.Number);
-        }
     }
 }

@@ -54,8 +54,8 @@ namespace Microsoft.SharePoint.WebControls
         {
             get
             {
-                if (string.IsNullOrEmpty(FieldName) || ListId == Guid.Empty) return null;
-                return SPContext.Current.Web.Lists[ListId].Fields[FieldName];
+                if (string.IsNullOrEmpty(FieldName) || SPContext.Current == null || SPContext.Current.List == null) return null;
+                return SPContext.Current.List.Fields[FieldName];
             }
         }
 
