@@ -1,0 +1,103 @@
+using System.Collections.Generic;
+using System.Net;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace BlogWiki.Poc.Tests
+{
+    /// <summary>
+    /// The example site as SharePoint's host, over HTTP against the running site (example/start.sh):
+    /// sign-in, _layouts routing, the admin page (feature activation with the receivers' master pages)
+    /// and SiteAdminArea on the portal page.
+    /// </summary>
+    public class ExampleSiteTests
+    {
+        const string Kim = @"BLOGWIKI\kim";   // site admin of the portal
+        const string Lee = @"BLOGWIKI\lee";
+        const string AdminPage = "/_layouts/BlogWikiAdmin.aspx";
+        const string LeeBlog = "/personal/lee/Blog";
+        const string BlogCksId = "66ddcfab-d230-4ee5-aa39-a9ef4956ae7e";
+
+        [Fact]
+        public void NoCredentials_Gets401WithBasicChallenge()
+        {
+            using (var anonymous = new ExampleSiteClient(null))
+            {
+                anonymous.Get("/");
+                Assert.Equal(HttpStatusCode.Unauthorized, anonymous.Status);
+            }
+        }
+
+        [Fact]
+        public void LayoutsPageUnderAWeb_KeepsThatWebForSPContext()
+        {
+            using (var kim = new ExampleSiteClient(Kim))
+            {
+                string html = kim.Get("/personal/kim/Blog" + AdminPage);
+                Assert.Equal(HttpStatusCode.OK, kim.Status);
+                Assert.Contains("김민준의 블로그", html);                       // the web, from the URL before _layouts
+                Assert.Contains("action=\"/personal/kim/Blog" + AdminPage + "\"", html); // posts back to the same URL
+            }
+        }
+
+        [Fact]
+        public void AdminPage_BlogCksOnPersonalBlog_SwitchesMasterAndBack()
+        {
+            using (var kim = new ExampleSiteClient(Kim))
+            {
+                kim.Get(AdminPage);
+                if (WebRow(kim.Html, LeeBlog).Features.Contains("CKS EBE"))
+                    ChangeFeature(kim, LeeBlog, "Deactivate"); // left active by an earlier visit: start from default.master
+                Assert.EndsWith("/default.master", WebRow(kim.Html, LeeBlog).MasterUrl);
+
+                ChangeFeature(kim, LeeBlog, "Activate");
+                Assert.Equal(LeeBlog + "/_catalogs/masterpage/MyBlog.master", WebRow(kim.Html, LeeBlog).MasterUrl);
+                Assert.Contains("CKS EBE", WebRow(kim.Html, LeeBlog).Features);
+
+                ChangeFeature(kim, LeeBlog, "Deactivate");
+                Assert.Equal(LeeBlog + "/_catalogs/masterpage/default.master", WebRow(kim.Html, LeeBlog).MasterUrl);
+                Assert.DoesNotContain("CKS EBE", WebRow(kim.Html, LeeBlog).Features);
+            }
+        }
+
+        [Fact]
+        public void PortalPage_ShowsSiteAdminAreaToTheSiteAdminOnly()
+        {
+            using (var kim = new ExampleSiteClient(Kim))
+            using (var lee = new ExampleSiteClient(Lee))
+            {
+                string forKim = kim.Get("/");
+                string forLee = lee.Get("/");
+                Assert.Equal(HttpStatusCode.OK, kim.Status);
+                Assert.Equal(HttpStatusCode.OK, lee.Status);
+                Assert.Contains("BlogWiki 포털", forLee);
+                Assert.Contains("site-admin-area", forKim);
+                Assert.Contains("href=\"" + AdminPage + "\"", forKim);
+                Assert.DoesNotContain("site-admin-area", forLee);
+                Assert.DoesNotContain(AdminPage, forLee);
+            }
+        }
+
+        static void ChangeFeature(ExampleSiteClient admin, string webPath, string button)
+        {
+            admin.PostBack(new Dictionary<string, string>
+            {
+                { admin.FieldName("_Target"), "web|" + ExampleSiteClient.BaseUrl + webPath },
+                { admin.FieldName("_Feature"), BlogCksId },
+                { admin.FieldName("_" + button), button },
+            });
+            Assert.Equal(HttpStatusCode.OK, admin.Status);
+        }
+
+        class Row { public string MasterUrl; public string Features; }
+
+        /// <summary>A web's row in the admin page's table of webs.</summary>
+        static Row WebRow(string html, string webPath)
+        {
+            Match m = Regex.Match(html, "<tr class=\"web\"><td class=\"url\">" + Regex.Escape(webPath) + "</td><td class=\"template\">[^<]*</td>"
+                + "<td class=\"master\">([^<]*)</td><td class=\"custommaster\">[^<]*</td><td class=\"features\">([^<]*)</td>");
+            Assert.True(m.Success, "no row for " + webPath + " on the admin page");
+            return new Row { MasterUrl = WebUtility.HtmlDecode(m.Groups[1].Value), Features = WebUtility.HtmlDecode(m.Groups[2].Value) };
+        }
+    }
+}
