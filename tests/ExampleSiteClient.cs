@@ -25,6 +25,9 @@ namespace BlogWiki.Poc.Tests
         public HttpStatusCode Status { get; private set; }
         public string Html { get; private set; }
 
+        /// <summary>How many redirects the last Get or PostBack followed.</summary>
+        public int Redirects { get; private set; }
+
         /// <param name="login">e.g. BLOGWIKI\kim; null for an anonymous visitor</param>
         public ExampleSiteClient(string login)
         {
@@ -51,6 +54,29 @@ namespace BlogWiki.Poc.Tests
             return Send(target, new FormUrlEncodedContent(fields));
         }
 
+        /// <summary>
+        /// A client callback from the last page, as WebForm_DoCallback sends it (the form's fields, __CALLBACKID,
+        /// __CALLBACKPARAM; e.g. a TreeView loading a node's children). Returns the callback's result; like the
+        /// browser's script, takes the __EVENTVALIDATION it brings into the page, which stays the last page.
+        /// </summary>
+        public string Callback(string uniqueId, string argument, IDictionary<string, string> changes)
+        {
+            Dictionary<string, string> fields = FormFields(Html);
+            foreach (var change in changes)
+                fields[change.Key] = change.Value;
+            fields["__CALLBACKID"] = uniqueId;
+            fields["__CALLBACKPARAM"] = argument;
+            Match action = Regex.Match(Html, "<form[^>]*\\baction=\"([^\"]*)\"", RegexOptions.IgnoreCase);
+            Uri target = action.Success ? new Uri(Url, WebUtility.HtmlDecode(action.Groups[1].Value)) : Url;
+            string text = http.PostAsync(target, new FormUrlEncodedContent(fields)).Result.Content.ReadAsStringAsync().Result;
+            if (text.StartsWith("e")) throw new InvalidOperationException("callback error: " + text.Substring(1));
+            int bar = text.IndexOf('|');
+            int length = int.Parse(text.Substring(0, bar));
+            if (length > 0)
+                Html = Regex.Replace(Html, "(id=\"__EVENTVALIDATION\" value=\")[^\"]*", m => m.Groups[1].Value + text.Substring(bar + 1, length));
+            return text.Substring(bar + 1 + length);
+        }
+
         /// <summary>The name of the form field whose id is given (ASP.NET names nested controls ctl00$...$Id).</summary>
         public string FieldName(string idSuffix)
         {
@@ -67,6 +93,7 @@ namespace BlogWiki.Poc.Tests
                 Url = url;
                 Status = response.StatusCode;
                 Html = response.Content.ReadAsStringAsync().Result;
+                Redirects = hops;
                 int code = (int)response.StatusCode;
                 if (code < 300 || code >= 400 || response.Headers.Location == null || hops >= 5)
                     return Html;
@@ -75,11 +102,14 @@ namespace BlogWiki.Poc.Tests
             }
         }
 
+        /// <summary>An input tag, whose quoted attribute values may hold ">" (Mono writes a text box's "A>B" as it is).</summary>
+        public const string InputTag = "<input\\b(?:\"[^\"]*\"|[^\">])*>";
+
         /// <summary>The fields a browser would post: inputs with a name (not buttons or unchecked boxes), text areas, selects.</summary>
         public static Dictionary<string, string> FormFields(string html)
         {
             var fields = new Dictionary<string, string>();
-            foreach (Match input in Regex.Matches(html, "<input\\b[^>]*>", RegexOptions.IgnoreCase))
+            foreach (Match input in Regex.Matches(html, InputTag, RegexOptions.IgnoreCase))
             {
                 string name = Attribute(input.Value, "name");
                 string type = (Attribute(input.Value, "type") ?? "text").ToLowerInvariant();

@@ -365,7 +365,7 @@ namespace BlogWiki.Poc.WebParts
             {
                 // 태그
                 strQuery = @"SELECT Title, HitHighlightedSummary, Write, ContentClass, Department, IsDocument, Path, Author, Size, SiteTItle, BlogCategory, BlogTag " +
-                "FROM Scope() WHERE BlogTag Like '" + strKeyword + "' ";
+                "FROM Scope() WHERE BlogTag Like '%" + strKeyword + "%' ";
             }
             else if (_strType.Contains("category"))
             {
@@ -404,7 +404,7 @@ namespace BlogWiki.Poc.WebParts
 
                 for (int i = 0; i < arr.Length; i++)
                 {
-                    if (i % 2 == 0)
+                    if (i % 2 == 1)
                     {
                         strTags = strTags + "<a href=\"javascript:CategorySearch('tag', '" + arr[i].ToString() + "','1');\" class=\"blog_txt1a\">" + arr[i].ToString() + "</a>, ";
                     }

@@ -37,6 +37,8 @@ namespace BlogWiki.Poc.Example
         public const string Url = "http://127.0.0.1:8080";
         public const string Kim = @"BLOGWIKI\kim";
         public const string Lee = @"BLOGWIKI\lee";
+        public const string Park = @"BLOGWIKI\park";
+        public const string Choi = @"BLOGWIKI\choi";
 
         /// <summary>The project's features, installed in the farm (admin page).</summary>
         public static readonly List<InstalledFeature> Features = new List<InstalledFeature>();
@@ -70,6 +72,7 @@ namespace BlogWiki.Poc.Example
                 "BLOGWIKI.POC.BLOGPORTALTEMPLATE", Kim, "김민준", "kim@blogwiki.local");
             SPWeb root = portal.RootWeb;
             root.SiteUsers.Add(Lee, "lee@blogwiki.local", "이서연", "");
+            root.SiteUsers.Add(Park, "park@blogwiki.local", "박지호", "");
             SPUser kim = root.SiteUsers[Kim];
             SPUser lee = root.SiteUsers[Lee];
 
@@ -104,6 +107,17 @@ namespace BlogWiki.Poc.Example
                 "<p>고대부터 현대까지 세계사의 흐름을 간단히 살펴봅니다.</p>");
             AddWikiPage(wikiPages, "SharePoint 시작하기.aspx", "과학기술>컴퓨터>SharePoint", kim, 0,
                 "<p>SharePoint 사이트를 만드는 방법입니다.</p><p><img src=\"/_layouts/images/example/sharepoint.gif\" alt=\"SharePoint\" /></p>");
+            // Older pages: eight in all, so NewWiki's limit of seven shows; 위키란 (About, over 300 characters, two
+            // pictures) and 묻고 답하기 (Q&A) are WikiCreated's links.
+            AddWikiPage(wikiPages, "위키란.aspx", null, kim, -30,
+                "<p>위키(Wiki)는 여러 사람이 함께 문서를 쓰고 고치는 웹 사이트입니다. 이 포털에서는 누구나 [[Home|첫 페이지]]에서 시작해 새 페이지를 만들 수 있고, 다른 페이지 이름을 이중 대괄호로 감싸 [[언어학 입문]]처럼 연결합니다.</p>" +
+                "<p>페이지를 만들 때에는 먼저 같은 주제의 페이지가 있는지 검색 상자로 찾아 보고, 없으면 위키 만들기 메뉴에서 새 페이지를 만듭니다. 페이지에는 위키 카테고리를 지정해 두면 카테고리 트리에서 쉽게 찾을 수 있습니다.</p>" +
+                "<p>좋은 페이지는 Best Wiki 단추로 추천할 수 있으며, 추천된 페이지는 위키 포털 첫 화면의 추천 위키와 오늘의 사진에 나타납니다. 잘못된 내용을 발견하면 누구나 바로 고칠 수 있고, 바뀐 내용은 최근 변경 날짜로 남습니다. 이 문장은 300자를 넘어 잘려서 보이지 않습니다.</p>\n" +
+                "<p><img src=\"/_layouts/images/example/hangul.gif\" alt=\"위키 문서\" /></p>\n<p><img src=\"/_layouts/images/example/sharepoint.gif\" alt=\"위키 사이트\" /></p>");
+            AddWikiPage(wikiPages, "묻고 답하기.aspx", null, lee, -20,
+                "<p>위키 사용에 대해 묻고 답합니다.</p><p>Q. 새 페이지는 어떻게 만드나요? A. [[위키 작성 안내]]를 보세요.</p>");
+            AddWikiPage(wikiPages, "위키 작성 안내.aspx", null, kim, -15,
+                "<p>새 페이지는 위키 만들기 메뉴에서 만들고, 다른 페이지는 이름을 이중 대괄호로 감싸 연결합니다.</p>");
             wiki.Properties["_WikiCategory"] =
                 "<WikiCategories>" +
                 Category("", "c01", "인문학") + Category("c01", "c0101", "언어학") + Category("c0101", "c010101", "한국어") +
@@ -111,6 +125,11 @@ namespace BlogWiki.Poc.Example
                 Category("", "c02", "과학기술") + Category("c02", "c0201", "컴퓨터") + Category("c0201", "c020101", "SharePoint") +
                 "</WikiCategories>";
             wiki.Properties.Update();
+
+            // A team's own wiki without the Best Wiki feature and with no best pages.
+            SPWeb devWiki = devBlog.Webs.Add("Wiki", "개발팀 위키", "개발팀의 위키", 1042, "WIKI", false, false);
+            SPList devWikiPages = devWiki.Lists[devWiki.Lists.Add("Wiki Pages", "위키 페이지", SPListTemplateType.WebPageLibrary)];
+            AddWikiPage(devWikiPages, "Home.aspx", null, kim, -1, "<p>개발팀 위키입니다.</p>");
 
             // ---- The site directory and its "Sites" list (categories: the SiteCategory multi-choice field).
             SPWeb directory = root.Webs.Add("SiteDirectory", "사이트 디렉터리", "포털의 사이트 목록", 1042, "SPSSITES", false, false);
@@ -123,23 +142,57 @@ namespace BlogWiki.Poc.Example
             AddDirectoryEntry(sites, wiki, "지식", "IT");
 
             // ---- The MySite host and the personal sites (owner = that user, so its site admin).
-            webApp.Sites.Add("/my", "내 사이트", "MySite 호스트", 1042, "SPSMSITEHOST", Kim, "김민준", "kim@blogwiki.local");
-            AddPersonalSite(webApp, Kim, "kim", "김민준", new[] { "서울 야경", "", "한강 공원", "제주 바다", "", "설악산 단풍", "부산 해운대" });
+            SPWeb myHost = webApp.Sites.Add("/my", "내 사이트", "MySite 호스트", 1042, "SPSMSITEHOST", Kim, "김민준", "kim@blogwiki.local").RootWeb;
+            AddPersonalSite(webApp, Kim, "kim", "김민준", new[] { "서울 야경", "", "한강 공원", "제주 바다", "", "설악산 단풍", "부산 해운대",
+                "경복궁 야간 개장 관람 후기", "", "남산 타워", "북한산" });
             AddPersonalSite(webApp, Lee, "lee", "이서연", new[] { "여행 사진" });
+            AddPersonalSite(webApp, Park, "park", "박지호", new string[0], false); // no blog yet
+            AddPersonalSite(webApp, Choi, "choi", "최유나", new string[0], false); // not visited yet: its parts as created
+            // park's profile visits of the five days before today, as SiteVisitCountGraph keeps them.
+            StringBuilder visitDays = new StringBuilder();
+            for (int day = -5; day < 0; day++)
+                visitDays.Append("<day date=\"" + DateTime.Now.AddDays(day).ToString("yyyy-MM-dd") + "\"><user name=\"" + Kim + "\" /></day>");
+            myHost.Properties["park_SiteVisitGraphCount"] = "<VisitDays TotalCnt=\"5\">" + visitDays + "</VisitDays>";
+            myHost.Properties.Update();
 
             // ---- Profiles (lee has no picture) and the people search documents.
             AddProfile(Kim, "김민준", "/_layouts/images/example/kim.gif", "개발팀", "kim@blogwiki.local", "02-1234-5678", "선임 연구원",
                 "1985-03-14", "C#, SharePoint", "위키, 블로그", "포털 개발", "<p>포털과 위키를 만듭니다.</p>", Url + "/personal/kim");
             AddProfile(Lee, "이서연", null, "영업팀", "lee@blogwiki.local", "02-1234-9876", "대리",
                 "1990-11-02", "영업 기획", "여행, 사진", "고객 관리", "<p>고객을 만나는 일을 합니다.</p>", Url + "/personal/lee");
+            AddProfile(Park, "박지호", null, "개발팀", "park@blogwiki.local", "02-1234-1111", "연구원",
+                "1995-07-21", "Java", "등산", "테스트", "<p>새로 입사했습니다.</p>", Url + "/personal/park");
 
             // ---- Features the site templates activate.
             root.Features.Add(blogCks.Id);              // "CKS EBE" on the portal web (MyBlogFeatureAvtivate looks for it there)
             portal.Features.Add(blogStatistic.Id);      // registers the statistics timer job
             wiki.Features.Add(bestWiki.Id);             // the Best Wiki button on wiki pages
-            foreach (string login in new[] { "kim", "lee" })
+            foreach (string login in new[] { "kim", "lee", "park", "choi" })
                 using (SPSite personal = new SPSite(Url + "/personal/" + login))
                     personal.RootWeb.Features.Add(blogMySite.Id);
+
+            // The statistics the timer service writes daily at the job's ExecuteHour: a farm that has been up a
+            // day has them, so the example runs the job once now, at that hour (TeamBlogRank, BlogSearchBar's
+            // interest tags, which it caches for ten minutes from the first page).
+            RunAtExecuteHour(blogStatistic.Id, "BlogStatisticsSumTimeJob");
+        }
+
+        /// <summary>Runs the registered job as the timer service does in its feature's ExecuteHour (set to now meanwhile).</summary>
+        static void RunAtExecuteHour(Guid featureId, string jobName)
+        {
+            SPFeatureProperty hour = SPFarm.Local.FeatureDefinitions[featureId].Properties["ExecuteHour"];
+            string setHour = hour.Value;
+            hour.Value = DateTime.Now.Hour.ToString();
+            try
+            {
+                foreach (SPJobDefinition job in WebApplication.JobDefinitions)
+                    if (job.Name == jobName)
+                        job.Execute(Guid.NewGuid());
+            }
+            finally
+            {
+                hour.Value = setHour;
+            }
         }
 
         static InstalledFeature Install(string repositoryRoot, string relativePath)
@@ -184,9 +237,6 @@ namespace BlogWiki.Poc.Example
 
             if (status != SPModerationStatusType.Approved)
                 return; // the crawler indexes approved posts only
-            List<string> tags = new List<string>();
-            string[] parts = categories.Split(new[] { ";#" }, StringSplitOptions.None);
-            for (int i = 1; i < parts.Length; i += 2) tags.Add(parts[i]);
             SPWeb blog = posts.ParentWeb;
             Dictionary<string, object> document = new Dictionary<string, object>
             {
@@ -200,7 +250,7 @@ namespace BlogWiki.Poc.Example
                 { "Size", body.Length },
                 { "HitHighlightedSummary", StripTags(body) },
                 { "Description", StripTags(body) },
-                { "BlogTag", tags.ToArray() },
+                { "BlogTag", new[] { categories } }, // the crawled tag lookup: one value, "id;#name;#id;#name"
             };
             if (directoryCategory != null)
                 document["BlogCategory"] = new[] { directoryCategory };
@@ -256,21 +306,24 @@ namespace BlogWiki.Poc.Example
         }
 
         /// <summary>
-        /// /personal/&lt;name&gt; (SPSPERS, owner = the user): a blog subweb, a picture library with pictures
+        /// /personal/&lt;name&gt; (SPSPERS, owner = the user): a blog subweb (unless withBlog is false), a picture library with pictures
         /// (titles; "" = none, so the file name shows), and default.aspx holding SharePoint's default web parts.
         /// </summary>
-        static void AddPersonalSite(SPWebApplication webApp, string login, string name, string displayName, string[] pictureTitles)
+        static void AddPersonalSite(SPWebApplication webApp, string login, string name, string displayName, string[] pictureTitles, bool withBlog = true)
         {
             SPSite site = webApp.Sites.Add("/personal/" + name, displayName, displayName + "의 내 사이트", 1042, "SPSPERS",
                 login, displayName, name + "@blogwiki.local");
             SPWeb web = site.RootWeb;
             SPUser owner = web.SiteUsers[login];
 
-            SPWeb blog = web.Webs.Add("Blog", displayName + "의 블로그", "개인 블로그", 1042, "BLOG", false, false);
-            SPList posts = AddBlogLists(blog);
-            AddPost(posts, displayName + "의 첫 글", "<p>개인 블로그를 시작합니다.</p>", "1;#일상", owner, -6, SPModerationStatusType.Approved, null);
-            AddPost(posts, "주말 이야기", "<p>주말에 다녀온 곳을 적습니다.</p>", "1;#일상;#2;#여행", owner, -1, SPModerationStatusType.Approved, null);
-            AddComment(blog, "반가워요", "<p>블로그 개설을 축하합니다.</p>", owner);
+            if (withBlog)
+            {
+                SPWeb blog = web.Webs.Add("Blog", displayName + "의 블로그", "개인 블로그", 1042, "BLOG", false, false);
+                SPList posts = AddBlogLists(blog);
+                AddPost(posts, displayName + "의 첫 글", "<p>개인 블로그를 시작합니다.</p>", "1;#일상", owner, -6, SPModerationStatusType.Approved, null);
+                AddPost(posts, "주말 이야기", "<p>주말에 다녀온 곳을 적습니다.</p>", "1;#일상;#2;#여행", owner, -1, SPModerationStatusType.Approved, null);
+                AddComment(blog, "반가워요", "<p>블로그 개설을 축하합니다.</p>", owner);
+            }
 
             SPList pictures = web.Lists[web.Lists.Add("Shared Pictures", "공유 사진", SPListTemplateType.PictureLibrary)];
             for (int i = 0; i < pictureTitles.Length; i++)

@@ -60,7 +60,8 @@ namespace BlogWiki.Poc.Example
     ///   a file of this folder          -> itself (a folder: its default.aspx);
     ///   /&lt;web&gt;/&lt;rest&gt; otherwise     -> /_webtemplates/&lt;web template&gt;/&lt;rest or default.aspx&gt;, when that file
     ///                                    exists (the pages a site definition gives every web made from it);
-    ///                                    a web's home page otherwise -> /_webtemplates/default.aspx.
+    ///                                    a web's home page otherwise -> /_webtemplates/default.aspx;
+    ///   a page of a wiki library       -> /_webtemplates/&lt;web template&gt;/wkpstd.aspx?List=&lt;id&gt;&amp;ID=&lt;n&gt;.
     /// A page's form posts back to the requested URL, as SharePoint's pages do.
     /// </summary>
     public class SharePointUrlModule : IHttpModule
@@ -68,6 +69,7 @@ namespace BlogWiki.Poc.Example
         public void Init(HttpApplication app)
         {
             app.PostAuthenticateRequest += delegate { Route(app.Context); };
+            app.PreSendRequestHeaders += delegate { KeepRedirectInWeb(app.Context); };
             app.PreRequestHandlerExecute += delegate
             {
                 Page page = app.Context.Handler as Page;
@@ -105,7 +107,7 @@ namespace BlogWiki.Poc.Example
             string templatePage = WebTemplatePage(request.Url.GetLeftPart(UriPartial.Authority), path);
             if (templatePage == null)
                 return;
-            if (File.Exists(context.Server.MapPath(templatePage)))
+            if (File.Exists(context.Server.MapPath(templatePage.Split('?')[0])))
                 context.RewritePath(templatePage);
             else if (templatePage.EndsWith("/default.aspx") && templatePage.IndexOf('/', "/_webtemplates/".Length) == templatePage.Length - "/default.aspx".Length)
                 context.RewritePath("/_webtemplates/default.aspx"); // a web whose template has no home page of its own
@@ -123,6 +125,11 @@ namespace BlogWiki.Poc.Example
                     string rest = path.Length > webPath.Length ? path.Substring(webPath.Length).Trim('/') : "";
                     if (rest == "")
                         rest = "default.aspx";
+                    foreach (SPList list in web.Lists) // a wiki page: its library's page template with the item, as List and ID
+                        if (list.BaseTemplate == SPListTemplateType.WebPageLibrary)
+                            foreach (SPListItem item in list.Items)
+                                if (item.Url == rest)
+                                    return "/_webtemplates/" + web.WebTemplate + "/wkpstd.aspx?List=" + list.ID + "&ID=" + item.ID;
                     return "/_webtemplates/" + web.WebTemplate + "/" + rest;
                 }
             }
@@ -130,6 +137,22 @@ namespace BlogWiki.Poc.Example
             {
                 return null; // no site collection there, or no farm yet
             }
+        }
+
+        /// <summary>
+        /// A web's page served from /_webtemplates/&lt;template&gt;/ that redirects relative to itself (e.g.
+        /// Response.Redirect("default.aspx")) means a page of that web, as on SharePoint, where the page's URL is
+        /// the web's: the location is moved back under the web the request named.
+        /// </summary>
+        static void KeepRedirectInWeb(HttpContext context)
+        {
+            string location = context.Response.RedirectLocation;
+            if (location == null || !location.StartsWith("/_webtemplates/") || context.Request.RawUrl.StartsWith("/_webtemplates/"))
+                return;
+            string rest = location.Substring(location.IndexOf('/', "/_webtemplates/".Length) + 1);
+            using (SPSite site = new SPSite(context.Request.Url.GetLeftPart(UriPartial.Authority) + context.Request.RawUrl.Split('?')[0]))
+            using (SPWeb web = site.OpenWeb())
+                context.Response.RedirectLocation = web.ServerRelativeUrl.TrimEnd('/') + "/" + rest;
         }
 
         public void Dispose() { }

@@ -45,6 +45,21 @@
     protected void Activate_Click(object sender, EventArgs e) { ChangeFeature(true); }
     protected void Deactivate_Click(object sender, EventArgs e) { ChangeFeature(false); }
 
+    // A property of the installed feature (what editing its feature.xml and reinstalling does), e.g. the
+    // statistics job's ExecuteHour, so that "run now" below does its work without waiting for that hour.
+    protected void SetProperty_Click(object sender, EventArgs e)
+    {
+        InstalledFeature feature = ExampleFarm.Features.Find(f => f.Id.ToString() == Feature.SelectedValue);
+        SPFeatureProperty property = feature == null ? null : SPFarm.Local.FeatureDefinitions[feature.Id].Properties[PropertyKey.Text.Trim()];
+        if (property == null)
+        {
+            Message.Text = HttpUtility.HtmlEncode("이 기능에는 속성 " + PropertyKey.Text + "이(가) 없습니다.");
+            return;
+        }
+        Message.Text = HttpUtility.HtmlEncode(feature.Title + ": " + property.Name + " = " + PropertyValue.Text + " (이전 값 " + property.Value + ")");
+        property.Value = PropertyValue.Text;
+    }
+
     void ChangeFeature(bool activate)
     {
         string[] target = Target.SelectedValue.Split(new[] { '|' }, 2);
@@ -153,6 +168,10 @@
             기능 <asp:DropDownList ID="Feature" runat="server" />
             <asp:Button ID="Activate" runat="server" Text="활성화" OnClick="Activate_Click" />
             <asp:Button ID="Deactivate" runat="server" Text="비활성화" OnClick="Deactivate_Click" />
+        </p>
+        <p>
+            기능 속성 <asp:TextBox ID="PropertyKey" runat="server" Text="ExecuteHour" /> 값 <asp:TextBox ID="PropertyValue" runat="server" />
+            <asp:Button ID="SetProperty" runat="server" Text="속성 설정" OnClick="SetProperty_Click" /> (위에서 고른 기능)
         </p>
         <h3>타이머 작업</h3>
         <table border="1" cellpadding="3">

@@ -1,11 +1,13 @@
 <%@ Page Language="C#" %>
+<%@ Register TagPrefix="BlogWiki" Namespace="BlogWiki.Poc.WebControls" Assembly="BlogWiki.Poc.WebControls" %>
 <%@ Import Namespace="System.Web.UI.WebControls.WebParts" %>
 <%@ Import Namespace="Microsoft.SharePoint" %>
 <%@ Import Namespace="Microsoft.SharePoint.WebPartPages" %>
 <%--
   Example site: a personal site's home page (/personal/<login>, template SPSPERS). Its web part zones
   show the parts the page's SPLimitedWebPartManager holds, zone by zone, in order: fresh instances of
-  each stored part's type with its stored title, as SharePoint builds a web part page.
+  each stored part's type with its stored title, as SharePoint builds a web part page. Above them the
+  personal-site menu; MySiteChangeWebParts rearranges the parts on the site's first visit.
 --%>
 <script runat="server">
     static readonly string[] ZoneIds = { "TopZone", "MiddleLeftZone", "MiddleRightZone", "BottomZone" };
@@ -43,6 +45,8 @@
 </head>
 <body>
 <form id="aspnetForm" runat="server">
+    <BlogWiki:MySiteChangeWebParts ID="MySiteChangeWebParts" runat="server" />
+    <BlogWiki:MySiteTopMenu ID="MySiteTopMenu" runat="server" />
     <h1><%= HttpUtility.HtmlEncode(SPContext.Current.Web.Title) %></h1>
     <table width="100%">
         <tr><td colspan="2"><div id="TopZone" runat="server" class="zone" /></td></tr>
