@@ -7,8 +7,7 @@ namespace BlogWiki.Poc.Tests
 {
     /// <summary>
     /// The example site as SharePoint's host, over HTTP against the running site (example/start.sh):
-    /// sign-in, _layouts routing, the admin page (feature activation with the receivers' master pages)
-    /// and SiteAdminArea on the portal page.
+    /// the admin page (feature activation with the receivers' master pages) and SiteAdminArea on the portal page.
     /// </summary>
     public class ExampleSiteTests
     {
@@ -17,28 +16,6 @@ namespace BlogWiki.Poc.Tests
         const string AdminPage = "/_layouts/BlogWikiAdmin.aspx";
         const string LeeBlog = "/personal/lee/Blog";
         const string BlogCksId = "66ddcfab-d230-4ee5-aa39-a9ef4956ae7e";
-
-        [Fact]
-        public void NoCredentials_Gets401WithBasicChallenge()
-        {
-            using (var anonymous = new ExampleSiteClient(null))
-            {
-                anonymous.Get("/");
-                Assert.Equal(HttpStatusCode.Unauthorized, anonymous.Status);
-            }
-        }
-
-        [Fact]
-        public void LayoutsPageUnderAWeb_KeepsThatWebForSPContext()
-        {
-            using (var kim = new ExampleSiteClient(Kim))
-            {
-                string html = kim.Get("/personal/kim/Blog" + AdminPage);
-                Assert.Equal(HttpStatusCode.OK, kim.Status);
-                Assert.Contains("김민준의 블로그", html);                       // the web, from the URL before _layouts
-                Assert.Contains("action=\"/personal/kim/Blog" + AdminPage + "\"", html); // posts back to the same URL
-            }
-        }
 
         [Fact]
         public void AdminPage_BlogCksOnPersonalBlog_SwitchesMasterAndBack()

@@ -7,7 +7,7 @@
   the user's wiki activity, the category tree; centre: the create menu, new and best wikis, today's pictures.
 --%>
 <script runat="server">
-    // Wiki categories (issue 5): Mono's TreeView fills a node in a client callback under a stand-in node whose text is
+    // Wiki categories: Mono's TreeView fills a node in a client callback under a stand-in node whose text is
     // its index, so WikiTree's keys would read "0>언어학"; the example expands WikiTree by postback, on the real node.
     protected override void OnPreRenderComplete(EventArgs e)
     {
@@ -31,7 +31,7 @@
             <td width="200">
                 <BlogWiki:WikiSearch ID="WikiSearch" runat="server" />
                 <BlogWiki:WikiStatistics ID="WikiStatistics" runat="server" />
-                <%-- wiki categories (issue 5): the category tree, its links to the category results page --%>
+                <%-- wiki categories: the category tree, its links to the category results page --%>
                 <BlogWiki:WikiTree ID="WikiTree" runat="server" ResultPage="/_layouts/WikiCategory/FindWikiCategory.aspx" />
             </td>
             <td>
@@ -43,7 +43,7 @@
                         <td><BlogWikiParts:WikiBestList ID="WikiBestList" runat="server" /></td>
                     </tr>
                     <tr><td colspan="2"><BlogWikiParts:WikiTodayPictures ID="WikiTodayPictures" runat="server" /></td></tr>
-                    <%-- wiki categories (issue 5): top categories with their sub-categories, settings link for admins --%>
+                    <%-- wiki categories: top categories with their sub-categories, settings link for admins --%>
                     <tr><td colspan="2"><BlogWikiParts:WikiCategory ID="WikiCategory" runat="server" /></td></tr>
                 </table>
             </td>
