@@ -196,9 +196,6 @@ namespace Microsoft.SharePoint.Administration
         {
             Name = name;
             Title = name;
-            Service = service;
-            Server = server;
-            LockType = lockType;
         }
 
         protected SPJobDefinition(string name, SPWebApplication webApplication, SPServer server, SPJobLockType lockType)
@@ -212,9 +209,6 @@ namespace Microsoft.SharePoint.Administration
         public string Title { get; set; }
         public SPSchedule Schedule { get; set; }
         public SPWebApplication WebApplication { get; private set; }
-        public SPService Service { get; private set; }
-        public SPServer Server { get; private set; }
-        public SPJobLockType LockType { get; private set; }
 
         public virtual void Execute(Guid targetInstanceId)
         {

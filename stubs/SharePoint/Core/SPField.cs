@@ -99,7 +99,6 @@ namespace Microsoft.SharePoint
         public SPField(SPFieldCollection fields, string typeName, string displayName)
         {
             ParentFields = fields;
-            TypeAsString = typeName;
             SPFieldType type;
             Type = Enum.TryParse(typeName, out type) ? type : SPFieldType.Invalid;
             Title = displayName;
@@ -112,7 +111,6 @@ namespace Microsoft.SharePoint
         public string StaticName { get; set; }
         public string Title { get; set; }
         public SPFieldType Type { get; internal set; }
-        public string TypeAsString { get; internal set; }
         public bool Required { get; set; }
 
         /// <summary>The control list forms use for this field.</summary>
@@ -179,7 +177,6 @@ namespace Microsoft.SharePoint
         public SPFieldMultiColumn(SPFieldCollection fields, string fieldName)
             : base(fields, fieldName)
         {
-            TypeAsString = GetType().Name;
         }
 
         public SPFieldMultiColumn(SPFieldCollection fields, string typeName, string displayName)

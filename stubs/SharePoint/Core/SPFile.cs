@@ -71,6 +71,7 @@ namespace Microsoft.SharePoint
             }
         }
 
+        /// <summary>Adds a file to the folder; its content is not kept, since nothing reads it back.</summary>
         public SPFile Add(string urlOfFile, byte[] file)
         {
             lock (Store.Sync)
@@ -78,7 +79,7 @@ namespace Microsoft.SharePoint
                 string url = folder.WebRelativeUrl(urlOfFile.TrimStart('/'));
                 if (folder.FileList.Exists(f => f.Url.Equals(url, StringComparison.OrdinalIgnoreCase)))
                     throw new SPException("A file with the name " + url + " already exists.");
-                SPFile added = new SPFile(url, folder.ServerRelativeFileUrl(urlOfFile.TrimStart('/')), file);
+                SPFile added = new SPFile(url, folder.ServerRelativeFileUrl(urlOfFile.TrimStart('/')));
                 folder.FileList.Add(added);
                 return added;
             }
@@ -98,13 +99,10 @@ namespace Microsoft.SharePoint
     /// <summary>A stored file (one object per file).</summary>
     public partial class SPFile
     {
-        private readonly byte[] content;
-
-        internal SPFile(string url, string serverRelativeUrl, byte[] content)
+        internal SPFile(string url, string serverRelativeUrl)
         {
             Url = url;
             ServerRelativeUrl = serverRelativeUrl;
-            this.content = content;
             TimeLastModified = DateTime.UtcNow;
         }
 
@@ -116,11 +114,6 @@ namespace Microsoft.SharePoint
         public string Name
         {
             get { return Url.Substring(Url.LastIndexOf('/') + 1); }
-        }
-
-        public byte[] OpenBinary()
-        {
-            return (byte[])content.Clone();
         }
 
         /// <summary>Saves the file's changes (its web parts are kept with it): marks it modified now.</summary>

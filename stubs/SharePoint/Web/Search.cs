@@ -388,11 +388,6 @@ namespace Microsoft.Office.Server.Search.Query
             get { return totalRows; }
         }
 
-        public int RowCount
-        {
-            get { return rows.Count; }
-        }
-
         public bool Read()
         {
             if (current < rows.Count) current++;

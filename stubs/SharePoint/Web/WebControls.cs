@@ -59,15 +59,10 @@ namespace Microsoft.SharePoint.WebControls
             }
         }
 
-        /// <summary>The current list item's value of FieldName; setting it writes the item (saved by its Update()).</summary>
+        /// <summary>The current list item's value of FieldName.</summary>
         public object ItemFieldValue
         {
             get { return ListItem == null || string.IsNullOrEmpty(FieldName) ? null : ListItem[FieldName]; }
-            set
-            {
-                if (ListItem == null) throw new InvalidOperationException("There is no list item in the current context.");
-                ListItem[FieldName] = value;
-            }
         }
 
         /// <summary>What the control holds: the text of its box in Edit and New mode.</summary>
@@ -95,12 +90,6 @@ namespace Microsoft.SharePoint.WebControls
                 textBox.ID = "TextField";
                 Controls.Add(textBox);
             }
-        }
-
-        /// <summary>Copies the control's Value into the current item, as a list form does before saving.</summary>
-        public virtual void UpdateFieldValueInItem()
-        {
-            ItemFieldValue = Value;
         }
 
         protected override void OnLoad(EventArgs e)
