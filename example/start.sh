@@ -16,8 +16,12 @@ cd "$ROOT"
 PARTS="FeatureReceiver:001_BlogWikiPocFeatureReceiver FieldTypes:002_BlogWikiPocFieldTypes Pages:003_BlogWikiPocPages
 TimeJob:004_BlogWikiPocTimeJob WebControls:005_BlogWikiPocWebControls WebParts:006_BlogWikiPocWebParts Common:007_BlogWikiPocCommon"
 SP_DLL=stubs/SharePoint/bin/Debug/net48/Microsoft.SharePoint.dll
+SQL_EXE=stubs/SqlServer/bin/Debug/net48/SqlServer.exe
 need_build=no
 [ -f "$SP_DLL" ] || need_build=yes
+if [ ! -f "$SQL_EXE" ] || [ -n "$(find stubs/SqlServer -name '*.cs' -newer "$SQL_EXE" -not -path '*/obj/*' | head -1)" ]; then
+  need_build=yes
+fi
 for part in $PARTS; do
   dll=${part#*:}/bin/Debug/net48/BlogWiki.Poc.${part%%:*}.dll
   if [ ! -f "$dll" ] || [ -n "$(find "${part#*:}" stubs/SharePoint -name '*.cs' -newer "$dll" -not -path '*/obj/*' | head -1)" ]; then
@@ -41,11 +45,7 @@ for page in 003_BlogWikiPocPages/src/*.aspx; do
 done
 if [ -f 006_BlogWikiPocWebParts/Scroller.js ]; then cp 006_BlogWikiPocWebParts/Scroller.js "$EXAMPLE/_layouts/1033/"; fi
 
-# 4. The SQL Server stand-in on 127.0.0.1:1433 (stubs/SqlServer, not in the solution: built here).
-SQL_EXE=stubs/SqlServer/bin/Debug/net48/SqlServer.exe
-if [ ! -f "$SQL_EXE" ] || [ -n "$(find stubs/SqlServer -name '*.cs' -newer "$SQL_EXE" -not -path '*/obj/*' | head -1)" ]; then
-  dotnet build stubs/SqlServer/SqlServer.csproj -nologo -v q
-fi
+# 4. The SQL Server stand-in on 127.0.0.1:1433 (stubs/SqlServer, built with the solution).
 mono "$SQL_EXE" 1433 "$ROOT/007_BlogWikiPocCommon/BlogWiki.sql" > "$STATE/sqlserver.log" 2>&1 &
 echo $! > "$STATE/sqlserver.pid"
 i=0

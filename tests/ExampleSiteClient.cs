@@ -46,12 +46,7 @@ namespace BlogWiki.Poc.Tests
         /// <summary>Posts the last page's form back (to its action), with <paramref name="changes"/> over its current fields.</summary>
         public string PostBack(IDictionary<string, string> changes)
         {
-            Dictionary<string, string> fields = FormFields(Html);
-            foreach (var change in changes)
-                fields[change.Key] = change.Value;
-            Match action = Regex.Match(Html, "<form[^>]*\\baction=\"([^\"]*)\"", RegexOptions.IgnoreCase);
-            Uri target = action.Success ? new Uri(Url, WebUtility.HtmlDecode(action.Groups[1].Value)) : Url;
-            return Send(target, new FormUrlEncodedContent(fields));
+            return Send(FormAction(), new FormUrlEncodedContent(FormFieldsWith(changes)));
         }
 
         /// <summary>
@@ -61,20 +56,32 @@ namespace BlogWiki.Poc.Tests
         /// </summary>
         public string Callback(string uniqueId, string argument, IDictionary<string, string> changes)
         {
-            Dictionary<string, string> fields = FormFields(Html);
-            foreach (var change in changes)
-                fields[change.Key] = change.Value;
+            Dictionary<string, string> fields = FormFieldsWith(changes);
             fields["__CALLBACKID"] = uniqueId;
             fields["__CALLBACKPARAM"] = argument;
-            Match action = Regex.Match(Html, "<form[^>]*\\baction=\"([^\"]*)\"", RegexOptions.IgnoreCase);
-            Uri target = action.Success ? new Uri(Url, WebUtility.HtmlDecode(action.Groups[1].Value)) : Url;
-            string text = http.PostAsync(target, new FormUrlEncodedContent(fields)).Result.Content.ReadAsStringAsync().Result;
+            string text = http.PostAsync(FormAction(), new FormUrlEncodedContent(fields)).Result.Content.ReadAsStringAsync().Result;
             if (text.StartsWith("e")) throw new InvalidOperationException("callback error: " + text.Substring(1));
             int bar = text.IndexOf('|');
             int length = int.Parse(text.Substring(0, bar));
             if (length > 0)
                 Html = Regex.Replace(Html, "(id=\"__EVENTVALIDATION\" value=\")[^\"]*", m => m.Groups[1].Value + text.Substring(bar + 1, length));
             return text.Substring(bar + 1 + length);
+        }
+
+        /// <summary>The last page's form fields, with <paramref name="changes"/> over them.</summary>
+        private Dictionary<string, string> FormFieldsWith(IDictionary<string, string> changes)
+        {
+            Dictionary<string, string> fields = FormFields(Html);
+            foreach (var change in changes)
+                fields[change.Key] = change.Value;
+            return fields;
+        }
+
+        /// <summary>Where the last page's form posts to: its action, else the page itself.</summary>
+        private Uri FormAction()
+        {
+            Match action = Regex.Match(Html, "<form[^>]*\\baction=\"([^\"]*)\"", RegexOptions.IgnoreCase);
+            return action.Success ? new Uri(Url, WebUtility.HtmlDecode(action.Groups[1].Value)) : Url;
         }
 
         /// <summary>The name of the form field whose id is given (ASP.NET names nested controls ctl00$...$Id).</summary>

@@ -24,9 +24,7 @@ namespace BlogWiki.Poc.Tests
 
         public SqlServerFixture()
         {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (root != null && !File.Exists(Path.Combine(root, "BlogWiki.Poc.sln")))
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            string root = CoreFarmTests.Root();
             if (root == null) throw new InvalidOperationException("BlogWiki.Poc.sln not found above " + AppDomain.CurrentDomain.BaseDirectory);
 
             string configuration = AppDomain.CurrentDomain.BaseDirectory.Contains("/bin/Release/") ? "Release" : "Debug";

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Web.UI.WebControls.WebParts;
-using System.Xml;
 using Microsoft.Office.Server;
 using Microsoft.Office.Server.Search.Query;
 using Microsoft.Office.Server.UserProfiles;
@@ -18,15 +17,6 @@ using BlogWiki.Poc.FieldTypes;
 
 namespace BlogWiki.Poc.Example
 {
-    /// <summary>A feature installed from a feature.xml: what the admin page lists.</summary>
-    public class InstalledFeature
-    {
-        public Guid Id;
-        public string Title;
-        public string Scope; // "Web" or "Site"
-        public string Path;
-    }
-
     /// <summary>Stands for one of SharePoint's own web parts a new personal site starts with (it renders nothing of its own).</summary>
     public class SharePointDefaultPart : Microsoft.SharePoint.WebPartPages.WebPart
     {
@@ -39,9 +29,6 @@ namespace BlogWiki.Poc.Example
         public const string Lee = @"BLOGWIKI\lee";
         public const string Park = @"BLOGWIKI\park";
         public const string Choi = @"BLOGWIKI\choi";
-
-        /// <summary>The project's features, installed in the farm (admin page).</summary>
-        public static readonly List<InstalledFeature> Features = new List<InstalledFeature>();
 
         static readonly object sync = new object();
         static bool created;
@@ -62,10 +49,10 @@ namespace BlogWiki.Poc.Example
             SPWebApplication webApp = WebApplication;
 
             // Features, as a solution deployment installs them.
-            InstalledFeature blogCks = Install(repositoryRoot, "001_BlogWikiPocFeatureReceiver/features/BlogCKS/feature.xml");
-            InstalledFeature blogMySite = Install(repositoryRoot, "001_BlogWikiPocFeatureReceiver/features/BlogMySite/feature.xml");
-            InstalledFeature blogStatistic = Install(repositoryRoot, "004_BlogWikiPocTimeJob/features/BlogStatistic/feature.xml");
-            InstalledFeature bestWiki = Install(repositoryRoot, "005_BlogWikiPocWebControls/features/BestWiki/feature.xml");
+            SPFeatureDefinition blogCks = Install(repositoryRoot, "001_BlogWikiPocFeatureReceiver/features/BlogCKS/feature.xml");
+            SPFeatureDefinition blogMySite = Install(repositoryRoot, "001_BlogWikiPocFeatureReceiver/features/BlogMySite/feature.xml");
+            SPFeatureDefinition blogStatistic = Install(repositoryRoot, "004_BlogWikiPocTimeJob/features/BlogStatistic/feature.xml");
+            SPFeatureDefinition bestWiki = Install(repositoryRoot, "005_BlogWikiPocWebControls/features/BestWiki/feature.xml");
 
             // ---- The blog portal: site collection "/", kim its owner (site admin), lee a user.
             SPSite portal = webApp.Sites.Add("/", "BlogWiki 포털", "블로그와 위키 포털", 1042,
@@ -195,21 +182,9 @@ namespace BlogWiki.Poc.Example
             }
         }
 
-        static InstalledFeature Install(string repositoryRoot, string relativePath)
+        static SPFeatureDefinition Install(string repositoryRoot, string relativePath)
         {
-            string path = Path.Combine(repositoryRoot, relativePath);
-            SPFarm.Local.FeatureDefinitions.Add(path, Guid.Empty, true);
-            XmlDocument xml = new XmlDocument();
-            xml.Load(path);
-            InstalledFeature feature = new InstalledFeature
-            {
-                Id = new Guid(xml.DocumentElement.GetAttribute("Id")),
-                Title = xml.DocumentElement.GetAttribute("Title"),
-                Scope = xml.DocumentElement.GetAttribute("Scope"),
-                Path = path
-            };
-            Features.Add(feature);
-            return feature;
+            return SPFarm.Local.FeatureDefinitions.Add(Path.Combine(repositoryRoot, relativePath), Guid.Empty, true);
         }
 
         /// <summary>A blog's Posts (301) and Comments (302) lists; returns Posts.</summary>

@@ -126,7 +126,7 @@ namespace BlogWiki.Poc.Example
                     if (rest == "")
                         rest = "default.aspx";
                     foreach (SPList list in web.Lists) // a wiki page: its library's page template with the item, as List and ID
-                        if (list.BaseTemplate == SPListTemplateType.WebPageLibrary)
+                        if (list.BaseTemplate == SPListTemplateType.WebPageLibrary && path.StartsWith(list.RootFolder.ServerRelativeUrl + "/"))
                             foreach (SPListItem item in list.Items)
                                 if (item.Url == rest)
                                     return "/_webtemplates/" + web.WebTemplate + "/wkpstd.aspx?List=" + list.ID + "&ID=" + item.ID;

@@ -32,8 +32,8 @@
                 foreach (SPWeb web in site.AllWebs)
                     Target.Items.Add(new ListItem("웹 " + ServerRelative(web), "web|" + web.Url));
             }
-            foreach (InstalledFeature feature in ExampleFarm.Features)
-                Feature.Items.Add(new ListItem(feature.Title + " (" + feature.Scope + ")", feature.Id.ToString()));
+            foreach (SPFeatureDefinition feature in SPFarm.Local.FeatureDefinitions)
+                Feature.Items.Add(new ListItem(feature.DisplayName + " (" + feature.Scope + ")", feature.Id.ToString()));
         }
     }
 
@@ -49,25 +49,25 @@
     // statistics job's ExecuteHour, so that "run now" below does its work without waiting for that hour.
     protected void SetProperty_Click(object sender, EventArgs e)
     {
-        InstalledFeature feature = ExampleFarm.Features.Find(f => f.Id.ToString() == Feature.SelectedValue);
-        SPFeatureProperty property = feature == null ? null : SPFarm.Local.FeatureDefinitions[feature.Id].Properties[PropertyKey.Text.Trim()];
+        SPFeatureDefinition feature = SPFarm.Local.FeatureDefinitions[new Guid(Feature.SelectedValue)];
+        SPFeatureProperty property = feature == null ? null : feature.Properties[PropertyKey.Text.Trim()];
         if (property == null)
         {
             Message.Text = HttpUtility.HtmlEncode("이 기능에는 속성 " + PropertyKey.Text + "이(가) 없습니다.");
             return;
         }
-        Message.Text = HttpUtility.HtmlEncode(feature.Title + ": " + property.Name + " = " + PropertyValue.Text + " (이전 값 " + property.Value + ")");
+        Message.Text = HttpUtility.HtmlEncode(feature.DisplayName + ": " + property.Name + " = " + PropertyValue.Text + " (이전 값 " + property.Value + ")");
         property.Value = PropertyValue.Text;
     }
 
     void ChangeFeature(bool activate)
     {
         string[] target = Target.SelectedValue.Split(new[] { '|' }, 2);
-        InstalledFeature feature = ExampleFarm.Features.Find(f => f.Id.ToString() == Feature.SelectedValue);
+        SPFeatureDefinition feature = SPFarm.Local.FeatureDefinitions[new Guid(Feature.SelectedValue)];
         string scope = target[0] == "site" ? "Site" : "Web";
-        if (feature == null || !string.Equals(feature.Scope, scope, StringComparison.OrdinalIgnoreCase))
+        if (feature == null || feature.Scope.ToString() != scope)
         {
-            Message.Text = "이 기능의 범위는 " + (feature == null ? "?" : feature.Scope) + "입니다: " + scope + "에는 활성화할 수 없습니다.";
+            Message.Text = "이 기능의 범위는 " + (feature == null ? "?" : feature.Scope.ToString()) + "입니다: " + scope + "에는 활성화할 수 없습니다.";
             return;
         }
         try
@@ -78,17 +78,17 @@
                 SPFeatureCollection features = scope == "Site" ? site.Features : web.Features;
                 bool active = features[feature.Id] != null;
                 if (activate == active)
-                    Message.Text = feature.Title + ": 이미 " + (active ? "활성화" : "비활성화") + "되어 있습니다 (" + target[1] + ").";
+                    Message.Text = feature.DisplayName + ": 이미 " + (active ? "활성화" : "비활성화") + "되어 있습니다 (" + target[1] + ").";
                 else
                 {
                     if (activate) features.Add(feature.Id); else features.Remove(feature.Id);
-                    Message.Text = feature.Title + ": " + (activate ? "활성화" : "비활성화") + "했습니다 (" + target[1] + ").";
+                    Message.Text = feature.DisplayName + ": " + (activate ? "활성화" : "비활성화") + "했습니다 (" + target[1] + ").";
                 }
             }
         }
         catch (Exception ex)
         {
-            Message.Text = HttpUtility.HtmlEncode(feature.Title + ": " + ex.Message);
+            Message.Text = HttpUtility.HtmlEncode(feature.DisplayName + ": " + ex.Message);
         }
     }
 

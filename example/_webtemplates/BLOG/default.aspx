@@ -19,7 +19,6 @@
     <h1><%= HttpUtility.HtmlEncode(web.Title) %></h1>
     <p>MasterUrl <span class="master"><%= HttpUtility.HtmlEncode(web.MasterUrl) %></span></p>
     <BlogWiki:BlogVisitCount ID="BlogVisitCount" runat="server" />
-    <%-- More blog controls go here. --%>
 </form>
 </body>
 </html>
