@@ -7,7 +7,7 @@ namespace BlogWiki.Poc.Tests
 {
     /// <summary>
     /// The example site as SharePoint's host, over HTTP against the running site (example/start.sh):
-    /// the admin page (feature activation with the receivers' master pages) and SiteAdminArea on the portal page.
+    /// the admin page (feature activation with the receivers' master pages, then a blog's first visit) and SiteAdminArea on the portal page.
     /// </summary>
     public class ExampleSiteTests
     {
@@ -34,6 +34,21 @@ namespace BlogWiki.Poc.Tests
                 ChangeFeature(kim, LeeBlog, "Deactivate");
                 Assert.Equal(LeeBlog + "/_catalogs/masterpage/default.master", WebRow(kim.Html, LeeBlog).MasterUrl);
                 Assert.DoesNotContain("CKS EBE", WebRow(kim.Html, LeeBlog).Features);
+            }
+        }
+
+        [Fact]
+        public void MyBlogFeatureAvtivate_BlogWithCksEbeAlreadyOn_RendersWithoutRedirect()
+        {
+            using (var kim = new ExampleSiteClient(Kim))
+            {
+                kim.Get(AdminPage);
+                if (!WebRow(kim.Html, "/DevTeam").Features.Contains("CKS EBE"))
+                    ChangeFeature(kim, "/DevTeam", "Activate"); // before the blog's first visit
+                string html = kim.Get("/DevTeam/");
+                Assert.Equal(HttpStatusCode.OK, kim.Status);
+                Assert.Equal(0, kim.Redirects);
+                Assert.Contains("<b>방문 통계</b>", html);
             }
         }
 

@@ -65,9 +65,8 @@ namespace BlogWiki.Poc.WebControls
                                             MyWeb.Properties.Update();
 
                                             MyWeb.AllowUnsafeUpdates = false;
-                                            // Leaves only the feature loop; the scan over sites
-                                            // goes on.
-                                            break;
+                                            // Reloads so the page renders with the feature on.
+                                            Page.Response.Redirect(SPContext.Current.Web.Url);
                                         }
 
                                     }
@@ -77,11 +76,6 @@ namespace BlogWiki.Poc.WebControls
                             }
 
                         }
-
-
-                        // Reloads so the page renders with the feature on; the redirect also runs
-                        // when nothing was found.
-                        Page.Response.Redirect(SPContext.Current.Web.Url);
                     }
                 }
                 catch

@@ -365,7 +365,7 @@ namespace BlogWiki.Poc.WebParts
             {
                 // 태그
                 strQuery = @"SELECT Title, HitHighlightedSummary, Write, ContentClass, Department, IsDocument, Path, Author, Size, SiteTItle, BlogCategory, BlogTag " +
-                "FROM Scope() WHERE BlogTag Like '%" + strKeyword + "%' ";
+                "FROM Scope() WHERE BlogTag Like '" + strKeyword + "' ";
             }
             else if (_strType.Contains("category"))
             {

@@ -196,6 +196,8 @@ namespace Microsoft.Office.Server.Search.Query
             @"\s*(?:(?<str>'(?:[^']|'')*')|(?<id>""[^""]+""|[A-Za-z_][A-Za-z0-9_\-\.]*)|(?<sym>[(),=*])|(?<bad>\S))",
             RegexOptions.Compiled);
 
+        private static readonly Regex LookupPattern = new Regex(@"^\d+;#", RegexOptions.Compiled);
+
         private readonly List<string> tokens = new List<string>();
         private readonly KeywordInclusion inclusion;
         private readonly Parsed parsed = new Parsed();
@@ -308,7 +310,13 @@ namespace Microsoft.Office.Server.Search.Query
         private static IEnumerable<string> Texts(Dictionary<string, object> doc, string property)
         {
             object v;
-            return doc.TryGetValue(property, out v) ? FullTextSqlQuery.Texts(v) : new string[0];
+            return doc.TryGetValue(property, out v) ? FullTextSqlQuery.Texts(v).SelectMany(Names) : new string[0];
+        }
+
+        /// <summary>A multi-valued lookup "id;#name;#id;#name" is matched through each of its names.</summary>
+        private static IEnumerable<string> Names(string text)
+        {
+            return LookupPattern.IsMatch(text) ? text.Split(new[] { ";#" }, StringSplitOptions.None).Where((t, i) => i % 2 == 1) : new[] { text };
         }
 
         private bool Accept(string token)
