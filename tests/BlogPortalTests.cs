@@ -8,6 +8,7 @@ using System.Web.UI;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Xunit;
+using static BlogWiki.Poc.Tests.ExampleSiteClient;
 
 namespace BlogWiki.Poc.Tests
 {
@@ -17,7 +18,6 @@ namespace BlogWiki.Poc.Tests
     /// </summary>
     public class BlogPortalTests
     {
-        const string Kim = @"BLOGWIKI\kim", Lee = @"BLOGWIKI\lee";
 
         static string Search(ExampleSiteClient client, string k, string type)
         {

@@ -17,6 +17,8 @@ namespace BlogWiki.Poc.Tests
     public sealed class ExampleSiteClient : IDisposable
     {
         public const string BaseUrl = "http://127.0.0.1:8080";
+        /// <summary>The example's sign-ins: kim is the portal's site admin.</summary>
+        public const string Kim = @"BLOGWIKI\kim", Lee = @"BLOGWIKI\lee", Park = @"BLOGWIKI\park";
 
         private readonly HttpClient http;
 

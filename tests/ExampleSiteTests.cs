@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Text.RegularExpressions;
 using Xunit;
+using static BlogWiki.Poc.Tests.ExampleSiteClient;
 
 namespace BlogWiki.Poc.Tests
 {
@@ -11,8 +12,6 @@ namespace BlogWiki.Poc.Tests
     /// </summary>
     public class ExampleSiteTests
     {
-        const string Kim = @"BLOGWIKI\kim";   // site admin of the portal
-        const string Lee = @"BLOGWIKI\lee";
         const string AdminPage = "/_layouts/BlogWikiAdmin.aspx";
         const string LeeBlog = "/personal/lee/Blog";
         const string BlogCksId = "66ddcfab-d230-4ee5-aa39-a9ef4956ae7e";

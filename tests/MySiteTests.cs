@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static BlogWiki.Poc.Tests.ExampleSiteClient;
 
 namespace BlogWiki.Poc.Tests
 {
@@ -10,7 +11,6 @@ namespace BlogWiki.Poc.Tests
     /// only one test visits choi's), kim's blog and MyInformation on the portal page.</summary>
     public class MySiteTests
     {
-        const string Kim = @"BLOGWIKI\kim", Lee = @"BLOGWIKI\lee", Park = @"BLOGWIKI\park";
         const string Base = ExampleSiteClient.BaseUrl;
 
         [Fact]

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using Xunit;
+using static BlogWiki.Poc.Tests.ExampleSiteClient;
 
 namespace BlogWiki.Poc.Tests
 {
@@ -11,8 +12,6 @@ namespace BlogWiki.Poc.Tests
     /// and the WikiCategory web part. Tests that change the category tree or an item restore it.</summary>
     public class WikiCategoryTests
     {
-        const string Kim = @"BLOGWIKI\kim";   // site admin of the portal
-        const string Lee = @"BLOGWIKI\lee";
         const string Layouts = "/WikiPortal/_layouts/WikiCategory/";
         const string Find = Layouts + "FindWikiCategory.aspx?key=";
         const string NoContents = "이 분류에 등록된 위키가 없습니다.";

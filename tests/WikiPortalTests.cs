@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using Xunit;
+using static BlogWiki.Poc.Tests.ExampleSiteClient;
 
 namespace BlogWiki.Poc.Tests
 {
@@ -15,8 +16,6 @@ namespace BlogWiki.Poc.Tests
     /// </summary>
     public class WikiPortalTests
     {
-        const string Kim = @"BLOGWIKI\kim";
-        const string Lee = @"BLOGWIKI\lee";
         const string Portal = "/WikiPortal/";
         const string Pages = "/WikiPortal/Wiki Pages/";
 
