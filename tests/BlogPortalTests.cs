@@ -40,6 +40,7 @@ namespace BlogWiki.Poc.Tests
                 // The statistics job's tags, most used first: News (13 posts), Report (11).
                 Assert.Contains("<span class=\"blog_txt1\"><a href=\"javascript:CategorySearch('tag', 'News','1');\">News</a> | "
                     + "<a href=\"javascript:CategorySearch('tag', 'Report','1');\">Report</a> | ", portal);
+                Assert.Contains("<a href=\"javascript:CategorySearch('tag', 'R\\u0026D','1');\">R&amp;D</a>", portal); // encoded for the script and the page
 
                 string results = Search(lee, "세미나", "people");
                 Assert.Contains("document.all.Search.value = '세미나';", results);
@@ -54,11 +55,12 @@ namespace BlogWiki.Poc.Tests
             {
                 string html = Search(lee, "세미나", "item");
                 Assert.Contains("<b>'세미나'</b> (으)로 총 <b>1</b> 건이 검색되었습니다.", html);
-                Assert.Contains("<a href=\"http://127.0.0.1:8080/SalesTeam/Lists/Posts/DispForm.aspx?ID=1\" class=\"blog_txt2a\">고객 세미나 후기</a>", html);
+                Assert.Contains("<a href=\"http://127.0.0.1:8080/SalesTeam/Lists/Posts/DispForm.aspx?ID=1\" class=\"blog_txt2a\">고객 세미나 Q&amp;A 후기</a>", html);
                 Assert.Contains("<a href=\"http://127.0.0.1:8080/SalesTeam\" class=\"blog_txt3a\">영업팀 블로그</a>", html);
-                // The post's tags (lookup "1;#News;#2;#Event") by name, each a tag search.
+                // The post's tags (lookup "1;#News;#2;#Event;#5;#R&D") by name, each a tag search.
                 Assert.Contains("<a href=\"javascript:CategorySearch('tag', 'News','1');\" class=\"blog_txt1a\">News</a>, "
-                    + "<a href=\"javascript:CategorySearch('tag', 'Event','1');\" class=\"blog_txt1a\">Event</a>", html);
+                    + "<a href=\"javascript:CategorySearch('tag', 'Event','1');\" class=\"blog_txt1a\">Event</a>, "
+                    + "<a href=\"javascript:CategorySearch('tag', 'R\\u0026D','1');\" class=\"blog_txt1a\">R&amp;D</a>", html);
             }
         }
 

@@ -48,6 +48,21 @@ namespace BlogWiki.Poc.Tests
                 Assert.Equal(HttpStatusCode.OK, kim.Status);
                 Assert.Equal(0, kim.Redirects);
                 Assert.Contains("<b>방문 통계</b>", html);
+
+                // That visit marked the blog as done: switched off, it stays off.
+                kim.Get(AdminPage);
+                ChangeFeature(kim, "/DevTeam", "Deactivate");
+                try
+                {
+                    kim.Get("/DevTeam/");
+                    Assert.Equal(0, kim.Redirects);
+                    Assert.DoesNotContain("CKS EBE", WebRow(kim.Get(AdminPage), "/DevTeam").Features);
+                }
+                finally
+                {
+                    kim.Get(AdminPage);
+                    ChangeFeature(kim, "/DevTeam", "Activate");
+                }
             }
         }
 

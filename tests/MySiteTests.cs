@@ -58,7 +58,7 @@ namespace BlogWiki.Poc.Tests
         }
 
         [Fact]
-        public void MyInformation_TeamBlogDropDown_ListsBlogsWithFullRights_AndRedirectsToTheChosenOne()
+        public void MyInformation_TeamBlogDropDown_ListsTheTeamBlogs_AndRedirectsToTheChosenOne()
         {
             using (var kim = new ExampleSiteClient(Kim))
             {
@@ -77,7 +77,7 @@ namespace BlogWiki.Poc.Tests
         }
 
         [Fact]
-        public void MyInformation_UserWithoutBlogOrRights_LinksMySitePage_AndListsNoTeamBlog()
+        public void MyInformation_ReaderWithoutBlog_LinksMySitePage_AndListsTheTeamBlogsTheyMayView()
         {
             using (var park = new ExampleSiteClient(Park))
             {
@@ -87,7 +87,8 @@ namespace BlogWiki.Poc.Tests
                 Assert.Contains("<a href=\"" + Base + "/personal/park\">", html);
                 Assert.Contains("<a href=\"" + Base + "/_layouts/MySite.aspx\">", html);
                 string list = Regex.Match(html, "<select name=\"MyInformation\\$ctl00\".*?</select>", RegexOptions.Singleline).Value;
-                Assert.Equal(1, Regex.Matches(list, "<option ").Count); // the placeholder only
+                Assert.Equal(3, Regex.Matches(list, "<option ").Count); // the placeholder and both team blogs, read rights being enough
+                Assert.Contains("<option value=\"" + Base + "/DevTeam\">개발팀 블로그</option>", list);
             }
         }
 
@@ -116,6 +117,9 @@ namespace BlogWiki.Poc.Tests
                 Assert.Equal(1, days[3].Value); // kim on the day before
                 var after = Bars(park.Get("/my/Person.aspx?accountname=park"));
                 Assert.Equal(days[4].Value + 1, after[4].Value);
+
+                // lee's kept days share their day of the month (the 10th of two months): a bar each.
+                Assert.Equal(new[] { "10", "10", DateTime.Now.ToString("dd") }, Bars(kim.Get("/my/Person.aspx?accountname=lee")).Select(b => b.Key));
             }
         }
 
@@ -165,7 +169,7 @@ namespace BlogWiki.Poc.Tests
                 var posts = Regex.Matches(html, "<a href=\"" + Regex.Escape(Base) + "/(\\w+)/Lists/Posts/DispForm.aspx\\?ID=(\\d+)\">([^<]*)</a>")
                     .Cast<Match>().Select(m => m.Groups[1].Value + "/" + m.Groups[2].Value + " " + m.Groups[3].Value);
                 Assert.Equal(new[] { "SalesTeam/2 분기 실적 공유", "DevTeam/2 위키 카테고리 기능 소개", "DevTeam/1 SharePoint 개발 환경 구축",
-                    "SalesTeam/1 고객 세미나 후기", "SalesTeam/3 주간 영업 보고 1주차" }, posts); // the pending post left out
+                    "SalesTeam/1 고객 세미나 Q&amp;A 후기", "SalesTeam/3 주간 영업 보고 1주차" }, posts); // the pending post left out
             }
         }
 

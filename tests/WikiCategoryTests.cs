@@ -98,7 +98,8 @@ namespace BlogWiki.Poc.Tests
             {
                 try
                 {
-                    var state = LoadWholeTree(kim);
+                    kim.Get(Layouts + "WikiCategoryMng.aspx"); // no branch expanded
+                    var state = new Dictionary<string, string>();
                     state["txtAdd"] = "Temp";
                     state["btnAdd"] = "추가";
                     Assert.Equal("Temp", Nodes(kim.PostBack(state), Tree)["0_2"]); // under the root
@@ -106,7 +107,7 @@ namespace BlogWiki.Poc.Tests
                     Assert.Equal("Sub", Nodes(Post(kim, "txtAdd", "Sub", "btnAdd", "추가"), Tree)["0_2_0"]);
                     Post(kim, "btnSave", "저장");
                     Assert.Equal(new[] { "인문학", "과학기술", "Temp", "Temp>Sub" }, Links(lee, "Temp").Keys);
-                    Assert.Contains("인문학>언어학>한국어", Links(lee, "인문학>언어학").Keys);  // kept, as loaded
+                    Assert.Contains("인문학>언어학>한국어", Links(lee, "인문학>언어학").Keys);  // kept, though never expanded
 
                     Assert.Contains("Dropped", Nodes(Post(kim, "txtAdd", "Dropped", "btnAdd", "추가"), Tree).Values);
                     Assert.Equal(new[] { "[Root]", "인문학", "과학기술", "Temp" }, Nodes(Post(kim, "btnRestore", "복원"), Tree).Values);
@@ -176,7 +177,7 @@ namespace BlogWiki.Poc.Tests
             client.PostBack(state);
         }
 
-        /// <summary>The admin page with every category loaded (it saves only the nodes it holds).</summary>
+        /// <summary>The admin page with every category loaded.</summary>
         static Dictionary<string, string> LoadWholeTree(ExampleSiteClient admin)
         {
             admin.Get(Layouts + "WikiCategoryMng.aspx");

@@ -25,7 +25,7 @@ namespace BlogWiki.Poc.FeatureReceiver
         public override void FeatureActivated(SPFeatureReceiverProperties properties)
         {
             // The cast assumes the feature is scoped to a single web, so its parent is an SPWeb.
-            using (SPWeb rootWeb = (SPWeb)properties.Feature.Parent)
+            SPWeb rootWeb = (SPWeb)properties.Feature.Parent;
             {
                 if (rootWeb.MasterUrl.Contains("default.master"))
                 {
@@ -40,7 +40,7 @@ namespace BlogWiki.Poc.FeatureReceiver
 
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
         {
-            using (SPWeb rootWeb = (SPWeb)properties.Feature.Parent)
+            SPWeb rootWeb = (SPWeb)properties.Feature.Parent;
             {
                 // Runs whenever the URL no longer names default.master; if it names some other
                 // master, Replace finds nothing and the URL stays the same.
@@ -69,7 +69,7 @@ namespace BlogWiki.Poc.FeatureReceiver
         {
             try
             {
-                using (SPWeb rootWeb = (SPWeb)properties.Feature.Parent)
+                SPWeb rootWeb = (SPWeb)properties.Feature.Parent;
                 {
                     if (rootWeb.MasterUrl.Contains("default.master"))
                     {
@@ -90,7 +90,7 @@ namespace BlogWiki.Poc.FeatureReceiver
 
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
         {
-            using (SPWeb rootWeb = (SPWeb)properties.Feature.Parent)
+            SPWeb rootWeb = (SPWeb)properties.Feature.Parent;
             {
                 // Only URLs that name BlogWikiMySite.master are switched back; any other master
                 // page is left as it is.

@@ -229,6 +229,11 @@ namespace BlogWiki.Poc.Pages
 
         private void SaveTree(ref StringBuilder sbXmlSource, TreeNode curTreeNode)
         {
+            // A branch never expanded holds no children yet: expanding it loads them from the
+            // stored tree (populate on demand), and it is then folded back as it was.
+            bool? expanded = curTreeNode.Expanded;
+            curTreeNode.Expanded = true;
+            curTreeNode.Expanded = expanded;
             foreach (TreeNode treeNode in curTreeNode.ChildNodes)
             {
                 sbXmlSource.Append(GetXmlDataFromTreeData(treeNode));

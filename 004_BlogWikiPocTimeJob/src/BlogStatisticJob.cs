@@ -72,6 +72,7 @@ namespace BlogWiki.Poc.TimeJob
                         break;
                     }
                 }
+                site.Dispose();
             }
 
             // The hour gate is what makes the frequent schedule act as a daily run. ExecuteHour
@@ -86,14 +87,14 @@ namespace BlogWiki.Poc.TimeJob
             {
                 // The community portal URL must open a site collection. The steps run in this
                 // fixed order against its root web.
-                SPSite sitecoll = new SPSite(strCommunityPortal);
-                SPWeb web = sitecoll.OpenWeb();
-
-                SumBlogTagClouds(web, DBAgent, strConnection, strQueryTermDays);
-                SumTeamBlogRank(web, DBAgent, strConnection);
-                NewTeamBlog(web, DBAgent, strConnection);
-                BestPersonalBlog(DBAgent, strMySiteCollection, strMyProfileSiteUrl, strConnection, strQueryTermDays);
-                web.Dispose();
+                using (SPSite sitecoll = new SPSite(strCommunityPortal))
+                using (SPWeb web = sitecoll.OpenWeb())
+                {
+                    SumBlogTagClouds(web, DBAgent, strConnection, strQueryTermDays);
+                    SumTeamBlogRank(web, DBAgent, strConnection);
+                    NewTeamBlog(web, DBAgent, strConnection);
+                    BestPersonalBlog(DBAgent, strMySiteCollection, strMyProfileSiteUrl, strConnection, strQueryTermDays);
+                }
                 StreamLog(strErrorLog, "정상 처리");
             }
             catch (Exception ex)
@@ -187,6 +188,7 @@ namespace BlogWiki.Poc.TimeJob
                     catch { }
                 }
                 blogWeb.AllowUnsafeUpdates = false;
+                blogWeb.Dispose();
             }
 
             DataTable dtTagCnt = new DataTable();
@@ -306,9 +308,9 @@ namespace BlogWiki.Poc.TimeJob
             foreach (System.Data.DataRow postRow in dtAllPost.Rows)
             {
                 // Rows whose web cannot be opened as a direct child of the portal web are skipped.
-                if (web.Webs[new Guid(postRow["WebID"].ToString())].Exists)
+                SPWeb temp = web.Webs[new Guid(postRow["WebID"].ToString())];
+                if (temp.Exists)
                 {
-                    SPWeb temp = web.Webs[new Guid(postRow["WebID"].ToString())];
                     if (dtTeamBlogRank.Rows.Count == 0)
                     {
                         DataRow rowTeam;
@@ -339,8 +341,8 @@ namespace BlogWiki.Poc.TimeJob
                             }
                         }
                     }
-                    temp.Dispose();
                 }
+                temp.Dispose();
             }
 
             for (int i = 0; i < dtTeamBlogRank.Rows.Count; i++)
@@ -382,6 +384,7 @@ namespace BlogWiki.Poc.TimeJob
                     DBAgent.ExecuteQuery("dbo.up_InsertNewBlog", paramNewBlogData, CommandType.StoredProcedure);
                     paramNewBlogData.Clear();
                 }
+                webTemp.Dispose();
             }
         }
 
@@ -395,12 +398,12 @@ namespace BlogWiki.Poc.TimeJob
             //개인 블로그의 점수
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                // The using blocks dispose the site and web opened here. The webs enumerated
-                // inside are not wrapped.
+                // The using blocks and Dispose calls release every site and web opened here.
                 using (SPSite site = new SPSite(strMySiteCollection))
                 {
                     foreach (SPSite siteTemp in site.WebApplication.Sites)
                     {
+                        using (siteTemp)
                         using (SPWeb webTemp = siteTemp.OpenWeb())
                         {
                             //TopSite 하부의 MySite 포스팅 관련 통계
@@ -440,15 +443,14 @@ namespace BlogWiki.Poc.TimeJob
                                     }
 
 
-                                    // The owner is the first site admin found. The login name must
-                                    // contain a backslash, or indexing [1] throws and the whole
-                                    // run stops.
+                                    // The owner is the first site admin found; the part after the
+                                    // domain backslash, if any, is the login name.
                                     foreach (SPUser userTemp in webTemp.Users)
                                     {
                                         if (userTemp.IsSiteAdmin)
                                         {
                                             oUserWebTemplate = "[" + userTemp.Name + "]";
-                                            oUserLoginName = userTemp.LoginName.Split('\\')[1];
+                                            oUserLoginName = userTemp.LoginName.Split('\\').Length > 1 ? userTemp.LoginName.Split('\\')[1] : userTemp.LoginName;
                                             break;
                                         }
                                     }
@@ -480,8 +482,10 @@ namespace BlogWiki.Poc.TimeJob
                                                         }
                                                     }
                                                 }
+                                                webmysiteTemp.Dispose();
                                             }
                                         }
+                                        sitemysiteTemp.Dispose();
                                     }
 
                                     // For example, 3 comments, 5 posts and 10 visits give a score
@@ -498,7 +502,7 @@ namespace BlogWiki.Poc.TimeJob
                                     paramPersonalData.Add(new SqlParameter("@UpdateDate", DateTime.Now.ToShortDateString()));
                                     DBAgent.ExecuteQuery("dbo.up_InsertPersonalBlog", paramPersonalData, CommandType.StoredProcedure);
                                     paramPersonalData.Clear();
-                                    
+                                    oMySubWeb.Dispose();
                                     break;
                                 }
                             }

@@ -43,7 +43,8 @@ namespace BlogWiki.Poc.WebControls
 
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                using (SPWeb web = new SPSite(SPContext.Current.Web.Url + _SiteDirectory).OpenWeb())
+                using (SPSite site = new SPSite(SPContext.Current.Web.Url + _SiteDirectory))
+                using (SPWeb web = site.OpenWeb())
                 {
                     List<string> lstCategory = new List<string>();
 

@@ -130,7 +130,7 @@ namespace BlogWiki.Poc.WebControls
                 {
                     foreach (DataRowView drv in dv)
                     {
-                        rtnVal += "<a href=\"javascript:CategorySearch('tag', '" + drv["TagName"].ToString() + "','1');\">" + drv["TagName"].ToString() + "</a> | ";
+                        rtnVal += "<a href=\"javascript:CategorySearch('tag', '" + SPHttpUtility.HtmlEncode(SPHttpUtility.EcmaScriptStringLiteralEncode(drv["TagName"].ToString())) + "','1');\">" + SPHttpUtility.HtmlEncode(drv["TagName"].ToString()) + "</a> | ";
                     }
                 }
 

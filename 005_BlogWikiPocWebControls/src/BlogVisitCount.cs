@@ -33,7 +33,8 @@ namespace BlogWiki.Poc.WebControls
             // property.
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                using (SPWeb web = new SPSite(SPContext.Current.Web.Url).OpenWeb())
+                using (SPSite site = new SPSite(SPContext.Current.Web.Url))
+                using (SPWeb web = site.OpenWeb())
                 {
                     ChkProperty = ExistsProperty(web);
 
@@ -49,8 +50,7 @@ namespace BlogWiki.Poc.WebControls
                         writer.Write("  </tr>");
                         writer.Write("  <tr>");
                         writer.Write("      <td height=\"100%\" valign=\"middle\" align=\"left\" background=\"_layouts/images/wiki_image/mysite_info_bg.gif\">");
-                        // SetVisitCounting returns "today^total". On the first visit both parts
-                        // are empty, so the counts show blank.
+                        // SetVisitCounting returns "today^total"; the first visit gives "1^0".
                         writer.Write("          &nbsp;&nbsp;&nbsp;&nbsp;<span>TODAY</span>&nbsp;&nbsp;" + strVisitCnt.Split('^')[0]);
                         writer.Write("          <BR>");
                         writer.Write("          &nbsp;&nbsp;&nbsp;&nbsp;<span>TOTAL</span>&nbsp;&nbsp;" + strVisitCnt.Split('^')[1]);
@@ -101,6 +101,8 @@ namespace BlogWiki.Poc.WebControls
                 // the creator as today's visitor.
                 web.Properties.Add(_CustomProperty, getCreateXML);
                 web.Properties.Update();
+                strTodayCnt = "1";
+                strTotalCnt = "0";
             }
             else
             {
@@ -183,7 +185,7 @@ namespace BlogWiki.Poc.WebControls
         }
 
         /// <summary>
-        /// Starting XML for the counter; the login name is inserted without escaping.
+        /// Starting XML for the counter; the login name is inserted XML-escaped.
         /// </summary>
         public string getCreateXML
         {
@@ -195,7 +197,7 @@ namespace BlogWiki.Poc.WebControls
                 xml.Append("    <count name=\"daycnt\" value=\"1\" />");
                 xml.Append("    <count name=\"totalcnt\" value=\"0\" />");
                 xml.Append("    <today date=\"" + DateTime.Now.ToString("yyyy-MM-dd") + "\">");
-                xml.Append("        <user name=\"" + SPContext.Current.Web.CurrentUser.LoginName + "\" />");
+                xml.Append("        <user name=\"" + System.Security.SecurityElement.Escape(SPContext.Current.Web.CurrentUser.LoginName) + "\" />");
                 xml.Append("    </today>");
                 xml.Append("</Counts>");
 

@@ -33,7 +33,8 @@ namespace BlogWiki.Poc.WebControls
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
             
-            using (SPWeb MyWeb = new SPSite(SPContext.Current.Web.Url).OpenWeb())
+            using (SPSite MySite = new SPSite(SPContext.Current.Web.Url))
+            using (SPWeb MyWeb = MySite.OpenWeb())
             {
                 try
                 {
@@ -42,6 +43,7 @@ namespace BlogWiki.Poc.WebControls
                     {
 
                         foreach (SPSite site in MyWeb.Site.WebApplication.Sites)
+                        using (site)
                         {
 
                             if (site.RootWeb.WebTemplate == "BLOGWIKI.POC.BLOGPORTALTEMPLATE")
@@ -58,15 +60,20 @@ namespace BlogWiki.Poc.WebControls
                                             MyWeb.Features.Add(feature.DefinitionId);
                                             MyWeb.Update();
 
-                                            // The marker is written only after the feature is
-                                            // added, so if the feature is already active the scan
-                                            // repeats on later loads.
                                             MyWeb.Properties.Add(KEY_CHK, "true");
                                             MyWeb.Properties.Update();
 
                                             MyWeb.AllowUnsafeUpdates = false;
                                             // Reloads so the page renders with the feature on.
                                             Page.Response.Redirect(SPContext.Current.Web.Url);
+                                        }
+                                        else
+                                        {
+                                            // Already on: the marker alone ends the scan on later loads.
+                                            MyWeb.AllowUnsafeUpdates = true;
+                                            MyWeb.Properties[KEY_CHK] = "true";
+                                            MyWeb.Properties.Update();
+                                            MyWeb.AllowUnsafeUpdates = false;
                                         }
 
                                     }
@@ -80,8 +87,10 @@ namespace BlogWiki.Poc.WebControls
                 }
                 catch
                 {
-                    // On any failure the page is just reloaded without the marker.
-                    Page.Response.Redirect(SPContext.Current.Web.Url);
+                    // A failure leaves the marker unwritten and the page renders; only a failure
+                    // after the feature was added (the marker is there) reloads the page.
+                    if (MyWeb.Properties.ContainsKey(KEY_CHK))
+                        Page.Response.Redirect(SPContext.Current.Web.Url);
                 }
             }
             });

@@ -61,8 +61,8 @@ namespace BlogWiki.Poc.WebControls
                 // Opening the profile's site URL checks that the personal site exists; if it
                 // fails, both links fall back to the personal-site creation page under the
                 // configured root.
-                SPSite mySite = new SPSite(MyWorks);
-                MyWorks = mySite.Url;
+                using (SPSite mySite = new SPSite(MyWorks))
+                    MyWorks = mySite.Url;
             }
             catch
             {
@@ -136,18 +136,20 @@ namespace BlogWiki.Poc.WebControls
 
             try
             {
-                // Runs elevated so every subsite can be listed, then keeps only blogs where the
-                // current user has every permission.
+                // Runs elevated so every subsite can be listed, then keeps only blogs whose pages
+                // the current user may view.
                 if (SPElevate == null) SPElevate = delegate()
                 {
-                    using (SPWeb EWeb = new SPSite(SPContext.Current.Web.Url).OpenWeb())
+                    using (SPSite ESite = new SPSite(SPContext.Current.Web.Url))
+                    using (SPWeb EWeb = ESite.OpenWeb())
                     {
                         foreach (SPWeb web in EWeb.Webs)
+                        using (web)
                         {
                             if (web.WebTemplate.Equals("BLOG"))
                             {
                                 //조작 - 권한 있는 블로그만 추가
-                                if (web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.FullMask))
+                                if (web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewPages))
                                 {
                                     _ddlQuickTeamBlog.Items.Add(new ListItem(web.Title, web.Url));
                                 }
@@ -180,9 +182,11 @@ namespace BlogWiki.Poc.WebControls
             {
                 if (SPElevate == null) SPElevate = delegate()
                 {
-                    using (SPWeb EWeb = new SPSite(strBlogUrl).OpenWeb())
+                    using (SPSite ESite = new SPSite(strBlogUrl))
+                    using (SPWeb EWeb = ESite.OpenWeb())
                     {
                         foreach (SPWeb web in EWeb.Webs)
+                        using (web)
                         {
                             if (web.WebTemplate.Equals("BLOG"))
                             {

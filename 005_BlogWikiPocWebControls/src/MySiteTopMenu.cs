@@ -82,7 +82,8 @@ namespace BlogWiki.Poc.WebControls
 
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                using (SPWeb web = new SPSite(SPContext.Current.Web.Url).OpenWeb())
+                using (SPSite site = new SPSite(SPContext.Current.Web.Url))
+                using (SPWeb web = site.OpenWeb())
                 {
                     // Any subsite is taken as a blog already existing, and no link is returned.
                     if (!web.Webs.Count.Equals(0))

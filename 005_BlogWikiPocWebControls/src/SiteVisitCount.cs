@@ -42,7 +42,8 @@ namespace BlogWiki.Poc.WebControls
 
             SPSecurity.RunWithElevatedPrivileges(delegate
             {
-                using (SPWeb web = new SPSite(_MySiteUrl).OpenWeb())
+                using (SPSite site = new SPSite(_MySiteUrl))
+                using (SPWeb web = site.OpenWeb())
                 {
                     ChkProperty = ExistsProperty(web);
 
@@ -110,6 +111,8 @@ namespace BlogWiki.Poc.WebControls
             {
                 web.Properties.Add(this._CustomProperty, getCreateXML);
                 web.Properties.Update();
+                strTodayCnt = "1";
+                strTotalCnt = "0";
             }
             else
             {
@@ -121,7 +124,7 @@ namespace BlogWiki.Poc.WebControls
                 {
                     //당일 방문자인 경우
                     XmlNodeList lodeToday;
-                    lodeToday = nodeToday.SelectNodes(string.Format("//user[@name='{0}']", SPContext.Current.Web.CurrentUser.LoginName));
+                    lodeToday = nodeToday.SelectNodes(string.Format("//user[@name=\"{0}\"]", SPContext.Current.Web.CurrentUser.LoginName));
 
                     if (lodeToday.Count == 0)
                     {
@@ -199,7 +202,7 @@ namespace BlogWiki.Poc.WebControls
                 sb.Append(@"    <count name=""daycnt"" value=""1"" />");
                 sb.Append(@"    <count name=""totalcnt"" value=""0"" />");
                 sb.Append(@"    <today date=""" + DateTime.Now.ToString("yyyy-MM-dd") + @""">");
-                sb.Append(@"        <user name=""" + SPContext.Current.Web.CurrentUser.LoginName + @""" />");
+                sb.Append(@"        <user name=""" + System.Security.SecurityElement.Escape(SPContext.Current.Web.CurrentUser.LoginName) + @""" />");
                 sb.Append(@"    </today>");
                 sb.Append(@"</Counts>");
                 return sb.ToString();

@@ -39,11 +39,12 @@ namespace BlogWiki.Poc.WebControls
         protected override void Render(HtmlTextWriter writer)
         {
             bool ChkProperty = false;
-            Dictionary<string, int> DicList = new Dictionary<string, int>();
+            List<KeyValuePair<string, int>> DicList = new List<KeyValuePair<string, int>>();
 
             SPSecurity.RunWithElevatedPrivileges(delegate
             {
-                using (SPWeb web = new SPSite(this._MySiteUrl).OpenWeb())
+                using (SPSite site = new SPSite(this._MySiteUrl))
+                using (SPWeb web = site.OpenWeb())
                 {
                     ChkProperty = ExistsProperty(web);
 
@@ -126,19 +127,20 @@ namespace BlogWiki.Poc.WebControls
         /// <summary>
         /// 방문자 수 체크 및 저장 
         /// </summary>
-        private Dictionary<string, int> SetVisitCounting(SPWeb web, bool ChkProperty)
+        private List<KeyValuePair<string, int>> SetVisitCounting(SPWeb web, bool ChkProperty)
         {
             string rtnVal = string.Empty;
 
             string strTotalCnt = string.Empty;
             string strTodayCnt = string.Empty;
 
-            Dictionary<string, int> dicRtnVal = new Dictionary<string, int>();
+            List<KeyValuePair<string, int>> dicRtnVal = new List<KeyValuePair<string, int>>();
 
             if (!ChkProperty)
             {
                 web.Properties.Add(this._CustomProperty, getCreateXML);
                 web.Properties.Update();
+                dicRtnVal.Add(new KeyValuePair<string, int>(DateTime.Now.ToString("dd"), 1));
             }
             else
             {
@@ -177,7 +179,7 @@ namespace BlogWiki.Poc.WebControls
                 else
                 {
                     XmlNodeList ChkName;
-                    ChkName = oneDay.SelectNodes(string.Format("user[@name='{0}']", SPContext.Current.Web.CurrentUser.LoginName));
+                    ChkName = oneDay.SelectNodes(string.Format("user[@name=\"{0}\"]", SPContext.Current.Web.CurrentUser.LoginName));
 
                     if (ChkName.Count == 0)
                     {
@@ -203,7 +205,7 @@ namespace BlogWiki.Poc.WebControls
                     {
                         string dDate = VisitDays.ChildNodes[i].Attributes["date"].Value.Substring(8, 2);
                         int uVistCount = VisitDays.ChildNodes[i].ChildNodes.Count;
-                        dicRtnVal.Add(dDate, uVistCount);
+                        dicRtnVal.Add(new KeyValuePair<string, int>(dDate, uVistCount));
                     }
                 }
 
@@ -220,7 +222,7 @@ namespace BlogWiki.Poc.WebControls
                 sb.Append(@"<?xml version=""1.0""?>");
                 sb.Append(@"<VisitDays TotalCnt=""1"">");
                 sb.Append(@"    <day date=""" + DateTime.Now.ToString("yyyy-MM-dd") + @""">");
-                sb.Append(@"        <user name=""" + SPContext.Current.Web.CurrentUser.LoginName + @""" />");
+                sb.Append(@"        <user name=""" + System.Security.SecurityElement.Escape(SPContext.Current.Web.CurrentUser.LoginName) + @""" />");
                 sb.Append(@"    </day>");
                 sb.Append(@"</VisitDays>");
 

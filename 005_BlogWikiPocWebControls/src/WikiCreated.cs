@@ -40,7 +40,7 @@ namespace BlogWiki.Poc.WebControls
             string rootFolderUrl = string.Empty;
             string linktxt = string.Empty;
 
-            using (SPWeb wrk_web = SPContext.Current.Web)
+            SPWeb wrk_web = SPContext.Current.Web;
             {
                 SPListCollection liscol = wrk_web.Lists;
                 foreach (SPList li in liscol)

@@ -28,7 +28,8 @@ namespace BlogWiki.Poc.WebControls
 
             // A fresh SPSite/SPWeb is opened from the current URL so it can be disposed here;
             // SPContext.Current.Web itself must not be disposed.
-            using (SPWeb site = new SPSite(SPContext.Current.Web.Url).OpenWeb())
+            using (SPSite spSite = new SPSite(SPContext.Current.Web.Url))
+            using (SPWeb site = spSite.OpenWeb())
             {
                 foreach (SPList lst in site.Lists)
                 {

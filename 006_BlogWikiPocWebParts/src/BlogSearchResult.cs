@@ -143,14 +143,14 @@ namespace BlogWiki.Poc.WebParts
                         {
                             if (_strType.Contains("people"))
                             {
-                                strWorkemail = tblResult["Workemail"] != null ? tblResult["Workemail"].ToString() : "";
-                                strPictureURL = tblResult["PictureURL"] != null ? tblResult["PictureURL"].ToString() : "/_layouts/images/NO_PIC.GIF";
-                                strWorkPhone = tblResult["WorkPhone"] != null ? tblResult["WorkPhone"].ToString() : "";
-                                strPreferredName = tblResult["PreferredName"] != null ? tblResult["PreferredName"].ToString() : "";
-                                strAccountName = tblResult["AccountName"] != null ? tblResult["AccountName"].ToString().Split('\\')[1] : "";
-                                strJobTitle = tblResult["JobTitle"] != null ? tblResult["JobTitle"].ToString() : "";
-                                strDepartment = tblResult["Department"] != null ? tblResult["Department"].ToString() : "";
-                                strProfilePage = tblResult["Url"] != null ? tblResult["Url"].ToString() : "";
+                                strWorkemail = tblResult["Workemail"] != null ? SPHttpUtility.HtmlEncode(tblResult["Workemail"].ToString()) : "";
+                                strPictureURL = tblResult["PictureURL"] != null ? SPHttpUtility.HtmlEncode(tblResult["PictureURL"].ToString()) : "/_layouts/images/NO_PIC.GIF";
+                                strWorkPhone = tblResult["WorkPhone"] != null ? SPHttpUtility.HtmlEncode(tblResult["WorkPhone"].ToString()) : "";
+                                strPreferredName = tblResult["PreferredName"] != null ? SPHttpUtility.HtmlEncode(tblResult["PreferredName"].ToString()) : "";
+                                strAccountName = tblResult["AccountName"] != null ? SPHttpUtility.HtmlEncode(tblResult["AccountName"].ToString().Split('\\').Last()) : "";
+                                strJobTitle = tblResult["JobTitle"] != null ? SPHttpUtility.HtmlEncode(tblResult["JobTitle"].ToString()) : "";
+                                strDepartment = tblResult["Department"] != null ? SPHttpUtility.HtmlEncode(tblResult["Department"].ToString()) : "";
+                                strProfilePage = tblResult["Url"] != null ? SPHttpUtility.HtmlEncode(tblResult["Url"].ToString()) : "";
                                 
 
                                 sb.AppendLine("    <tr>");
@@ -239,7 +239,8 @@ namespace BlogWiki.Poc.WebParts
                                     SPSecurity.RunWithElevatedPrivileges(delegate()
                                     {
 
-                                        using (SPWeb web = new SPSite(SPContext.Current.Site.RootWeb.Url + _SiteDirectory).OpenWeb())
+                                        using (SPSite site = new SPSite(SPContext.Current.Site.RootWeb.Url + _SiteDirectory))
+                                        using (SPWeb web = site.OpenWeb())
                                         {
                                             string hSubIndex = tblResult["Path"].ToString();
                                             string strIndex = hSubIndex.Split('=')[1];
@@ -265,14 +266,14 @@ namespace BlogWiki.Poc.WebParts
                                 sb.AppendLine("    <tr>");
                                 sb.AppendLine("        <td height=\"20\" valign=\"top\">");
 
-                                sb.AppendLine("            <span width=\"200\"><a href=\"" + strItemPath + "\" class=\"blog_txt2a\">" + (tblResult["Title"] != null ? tblResult["Title"].ToString() : "") + "</a></span> | ");
-                                sb.AppendLine("            <span width=\"100\"><a href=\"" + strBlogPath + "\" class=\"blog_txt3a\">" + (tblResult["SiteTitle"] != null ? tblResult["SiteTitle"].ToString() : "") + "</a></span> | ");
+                                sb.AppendLine("            <span width=\"200\"><a href=\"" + SPHttpUtility.HtmlEncode(strItemPath) + "\" class=\"blog_txt2a\">" + (tblResult["Title"] != null ? SPHttpUtility.HtmlEncode(tblResult["Title"].ToString()) : "") + "</a></span> | ");
+                                sb.AppendLine("            <span width=\"100\"><a href=\"" + SPHttpUtility.HtmlEncode(strBlogPath) + "\" class=\"blog_txt3a\">" + (tblResult["SiteTitle"] != null ? SPHttpUtility.HtmlEncode(tblResult["SiteTitle"].ToString()) : "") + "</a></span> | ");
                                 sb.AppendLine((tblResult["Write"] != null ? Convert.ToDateTime(tblResult["Write"].ToString()).ToString("yyyy-MM-dd HH:mm") : ""));
 
                                 sb.AppendLine("        </td>");
                                 sb.AppendLine("    </tr>");
                                 sb.AppendLine("    <tr>");
-                                sb.AppendLine("        <td>" + (tblResult["HitHighlightedSummary"] != null ? "<a href=\"" + strItemPath + "\">" + tblResult["HitHighlightedSummary"].ToString() + "...</a>" : "") + "</td>");
+                                sb.AppendLine("        <td>" + (tblResult["HitHighlightedSummary"] != null ? "<a href=\"" + SPHttpUtility.HtmlEncode(strItemPath) + "\">" + SPHttpUtility.HtmlEncode(tblResult["HitHighlightedSummary"].ToString()) + "...</a>" : "") + "</td>");
                                 sb.AppendLine("    </tr>");
 
                                 
@@ -287,10 +288,11 @@ namespace BlogWiki.Poc.WebParts
                                         strSelectedString = tblResult["BlogCategory"] != null ? tblResult["BlogCategory"].ToString() : "";
                                         if (strSelectedString != "")
                                         {
-                                            strTags = tblResult["BlogCategory"] as string[];
+                                            strTags = tblResult["BlogCategory"] as string[] ?? new string[] { strSelectedString };
+                                            strSelectedString = string.Empty;
                                             for (int i = 0; i < strTags.Length; i++)
                                             {
-                                                strSelectedString = strTags[i];
+                                                strSelectedString = strSelectedString + (i > 0 ? ", " : "") + SPHttpUtility.HtmlEncode(strTags[i]);
                                             }
                                         }
                                     }
@@ -301,7 +303,7 @@ namespace BlogWiki.Poc.WebParts
                                         string strTag = string.Empty; 
                                         if (strSelectedString != "")
                                         {    
-                                            strTags = tblResult["BlogTag"] as string[];
+                                            strTags = tblResult["BlogTag"] as string[] ?? new string[] { tblResult["BlogTag"].ToString() };
                                             for (int i = 0; i < strTags.Length; i++)
                                             {
                                                 strTag = strTag + strTags[i]; 
@@ -400,20 +402,20 @@ namespace BlogWiki.Poc.WebParts
             if (Tags.Contains(";#"))
             {
 
-                string[] arr = Tags.Split(";#".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                string[] arr = Tags.Split(new string[] { ";#" }, StringSplitOptions.RemoveEmptyEntries);
 
                 for (int i = 0; i < arr.Length; i++)
                 {
                     if (i % 2 == 1)
                     {
-                        strTags = strTags + "<a href=\"javascript:CategorySearch('tag', '" + arr[i].ToString() + "','1');\" class=\"blog_txt1a\">" + arr[i].ToString() + "</a>, ";
+                        strTags = strTags + "<a href=\"javascript:CategorySearch('tag', '" + SPHttpUtility.HtmlEncode(SPHttpUtility.EcmaScriptStringLiteralEncode(arr[i].ToString())) + "','1');\" class=\"blog_txt1a\">" + SPHttpUtility.HtmlEncode(arr[i].ToString()) + "</a>, ";
                     }
                 }
                 strTags = strTags.Remove(strTags.LastIndexOf(","), 2);
             }
             else
             {
-                strTags = "<a href=\"javascript:CategorySearch('tag', '" + Tags + "','1');\" class=\"blog_txt1a\">" + Tags + "</a>";
+                strTags = "<a href=\"javascript:CategorySearch('tag', '" + SPHttpUtility.HtmlEncode(SPHttpUtility.EcmaScriptStringLiteralEncode(Tags)) + "','1');\" class=\"blog_txt1a\">" + SPHttpUtility.HtmlEncode(Tags) + "</a>";
             }
 
             return strTags;

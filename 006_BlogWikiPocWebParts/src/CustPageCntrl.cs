@@ -249,11 +249,11 @@ namespace BlogWiki.Poc.WebParts
                         output.Write("</a>");
                     }
                     output.Write(" ");
-                    output.Write("<span id=\"" + this.ID.ToString() + "\">");
+                    output.Write("<span id=\"" + this.ID + "\">");
                     int num4 = num + 1;
                     // The loop ends early once it reaches the last page, so a short final block
                     // shows only the pages that exist.
-                    for (int i = num4; i < (num4 + this.PageWidth); i++)
+                    for (int i = num4; i < (num4 + this.PageWidth) && i <= this._ntotalPage; i++)
                     {
                         if (i == this.CurrentPage)
                         {

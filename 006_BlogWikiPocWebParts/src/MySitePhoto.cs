@@ -51,6 +51,7 @@ namespace  BlogWiki.Poc.WebParts
         #region 메서드 및 이벤트
         private List<ImagesItem> GetimagesList()
         {
+            if (ListID == string.Empty) return new List<ImagesItem>(); // no picture library: an empty gallery
             SPList list = SPContext.Current.Web.Lists[new Guid(ListID)];
             SPQuery query = new SPQuery();
             query.RowLimit = (uint)10;
@@ -72,7 +73,7 @@ namespace  BlogWiki.Poc.WebParts
                    item.ParentList.ParentWeb.Url + "/" + item.ParentList.Forms[PAGETYPE.PAGE_DISPLAYFORM].Url + "?ID=" + item.ID,
                     FirstImages(item),
                       Convert.ToDateTime(item[SPBuiltInFieldId.Created].ToString()).ToString("MM-dd"),
-                      user.User.Name,
+                      user.User != null ? user.User.Name : user.LookupValue,
                        item.Name
                     )
                 );
@@ -175,14 +176,14 @@ namespace  BlogWiki.Poc.WebParts
                 sb.AppendLine("                <tr>");
                 if (!string.IsNullOrEmpty(Images[i].Title))
                 {
-                    sb.AppendFormat("                  <td class=\"MNO_text\"><nobr><div align=\"center\"><a href=\"{0}\"><span>{1}</span></a></div><nobr></td>", Images[i].ItemUrl, (Images[i].Title.Length > 11 ? Images[i].Title.Remove(10) + ".." : Images[i].Title)).AppendLine();
+                    sb.AppendFormat("                  <td class=\"MNO_text\"><nobr><div align=\"center\"><a href=\"{0}\"><span>{1}</span></a></div><nobr></td>", Images[i].ItemUrl, HttpUtility.HtmlEncode(Images[i].Title.Length > 11 ? Images[i].Title.Remove(10) + ".." : Images[i].Title)).AppendLine();
                 }
                 else
                 {
                     string[] FileItems = Images[i].Fname.Split('.');
                     string title = FileItems[FileItems.Length - 2].ToString();
 
-                    sb.AppendFormat("                  <td class=\"MNO_text\"><nobr><div align=\"center\"><a href=\"{0}\"><span>{1}</span></a></div><nobr></td>", Images[i].ItemUrl, title.Length > 11 ? title.Remove(10) + ".." : title).AppendLine();
+                    sb.AppendFormat("                  <td class=\"MNO_text\"><nobr><div align=\"center\"><a href=\"{0}\"><span>{1}</span></a></div><nobr></td>", Images[i].ItemUrl, HttpUtility.HtmlEncode(title.Length > 11 ? title.Remove(10) + ".." : title)).AppendLine();
 
                 }
                 sb.AppendLine("                </tr>");

@@ -54,8 +54,11 @@ namespace BlogWiki.Poc.WebParts
                             string ItemID = r["Id"].ToString();
                             string Title = r["Title"].ToString();
 
-                            itemUrl = web.Webs[new Guid(WebID)].Url;
-                            itemUrl = itemUrl + "/" + web.Webs[new Guid(WebID)].Lists[new Guid(ListID)].Forms[PAGETYPE.PAGE_DISPLAYFORM].Url;
+                            using (SPWeb postWeb = site.OpenWeb(new Guid(WebID)))
+                            {
+                                itemUrl = postWeb.Url;
+                                itemUrl = itemUrl + "/" + postWeb.Lists[new Guid(ListID)].Forms[PAGETYPE.PAGE_DISPLAYFORM].Url;
+                            }
                             itemUrl = itemUrl + "?ID=" + ItemID;
 
                             html += "<tr>";

@@ -188,7 +188,7 @@ namespace BlogWiki.Poc.WebParts
                             {
                                 // Takes the src value of an img tag, either quoted or up to the
                                 // next whitespace. Group 1 holds the URL in both forms.
-                                Regex regImgUrlPattern = new Regex(@"<img.+src\s*=\s*(?:""(?<1>[^""]*)""|(?<1>\S+))", RegexOptions.IgnoreCase);
+                                Regex regImgUrlPattern = new Regex(@"<img[^>]+?src\s*=\s*(?:""(?<1>[^""]*)""|(?<1>\S+))", RegexOptions.IgnoreCase);
 
                                 // Each content node gives a list ID in "Listid" and an item ID in
                                 // "id".
@@ -219,9 +219,8 @@ namespace BlogWiki.Poc.WebParts
 
                                     if (pageList != null && li != null)
                                     {
-                                        // Assumes the item has a wiki field; a null value would
-                                        // throw here, outside the try block.
-                                        string sContent = li[SPBuiltInFieldId.WikiField].ToString();
+                                        // An empty wiki field gives no pictures.
+                                        string sContent = Convert.ToString(li[SPBuiltInFieldId.WikiField]);
 
                                         string sFileURL = li[SPBuiltInFieldId.FileRef].ToString();
 

@@ -73,7 +73,7 @@ namespace BlogWiki.Poc.Example
 
             SPWeb salesBlog = root.Webs.Add("SalesTeam", "영업팀 블로그", "영업팀의 팀 블로그", 1042, "BLOG", false, false);
             SPList salesPosts = AddBlogLists(salesBlog);
-            AddPost(salesPosts, "고객 세미나 후기", "<p>고객 세미나가 성황리에 끝났습니다.</p>", "1;#News;#2;#Event", lee, -4, SPModerationStatusType.Approved, "영업");
+            AddPost(salesPosts, "고객 세미나 Q&A 후기", "<p>고객 세미나가 성황리에 끝났습니다.</p>", "1;#News;#2;#Event;#5;#R&D", lee, -4, SPModerationStatusType.Approved, "영업");
             AddPost(salesPosts, "분기 실적 공유", "<p>이번 분기 실적을 공유합니다.</p>", "1;#News", kim, 0, SPModerationStatusType.Approved, "영업");
             AddComment(salesBlog, "축하합니다", "<p>세미나 준비하느라 수고하셨습니다.</p>", kim);
             for (int week = 1; week <= 11; week++) // enough posts for a second page of search results
@@ -100,7 +100,7 @@ namespace BlogWiki.Poc.Example
                 "<p>위키(Wiki)는 여러 사람이 함께 문서를 쓰고 고치는 웹 사이트입니다. 이 포털에서는 누구나 [[Home|첫 페이지]]에서 시작해 새 페이지를 만들 수 있고, 다른 페이지 이름을 이중 대괄호로 감싸 [[언어학 입문]]처럼 연결합니다.</p>" +
                 "<p>페이지를 만들 때에는 먼저 같은 주제의 페이지가 있는지 검색 상자로 찾아 보고, 없으면 위키 만들기 메뉴에서 새 페이지를 만듭니다. 페이지에는 위키 카테고리를 지정해 두면 카테고리 트리에서 쉽게 찾을 수 있습니다.</p>" +
                 "<p>좋은 페이지는 Best Wiki 단추로 추천할 수 있으며, 추천된 페이지는 위키 포털 첫 화면의 추천 위키와 오늘의 사진에 나타납니다. 잘못된 내용을 발견하면 누구나 바로 고칠 수 있고, 바뀐 내용은 최근 변경 날짜로 남습니다. 이 문장은 300자를 넘어 잘려서 보이지 않습니다.</p>\n" +
-                "<p><img src=\"/_layouts/images/example/hangul.gif\" alt=\"위키 문서\" /></p>\n<p><img src=\"/_layouts/images/example/sharepoint.gif\" alt=\"위키 사이트\" /></p>");
+                "<p><img src=\"/_layouts/images/example/hangul.gif\" alt=\"위키 문서\" /></p><p><img src=\"/_layouts/images/example/sharepoint.gif\" alt=\"위키 사이트\" /></p>");
             AddWikiPage(wikiPages, "묻고 답하기.aspx", null, lee, -20,
                 "<p>위키 사용에 대해 묻고 답합니다.</p><p>Q. 새 페이지는 어떻게 만드나요? A. [[위키 작성 안내]]를 보세요.</p>");
             AddWikiPage(wikiPages, "위키 작성 안내.aspx", null, kim, -15,
@@ -140,6 +140,9 @@ namespace BlogWiki.Poc.Example
             for (int day = -5; day < 0; day++)
                 visitDays.Append("<day date=\"" + DateTime.Now.AddDays(day).ToString("yyyy-MM-dd") + "\"><user name=\"" + Kim + "\" /></day>");
             myHost.Properties["park_SiteVisitGraphCount"] = "<VisitDays TotalCnt=\"5\">" + visitDays + "</VisitDays>";
+            // lee's: two visits on the 10th of two months.
+            myHost.Properties["lee_SiteVisitGraphCount"] = "<VisitDays TotalCnt=\"2\"><day date=\"2026-01-10\"><user name=\"" + Kim + "\" /></day>"
+                + "<day date=\"2026-02-10\"><user name=\"" + Kim + "\" /></day></VisitDays>";
             myHost.Properties.Update();
 
             // ---- Profiles (lee has no picture) and the people search documents.
