@@ -51,8 +51,9 @@ namespace  BlogWiki.Poc.WebParts
         #region 메서드 및 이벤트
         private List<ImagesItem> GetimagesList()
         {
-            if (ListID == string.Empty) return new List<ImagesItem>(); // no picture library: an empty gallery
-            SPList list = SPContext.Current.Web.Lists[new Guid(ListID)];
+            string listId = ListID;
+            if (listId == string.Empty) return new List<ImagesItem>(); // no picture library: an empty gallery
+            SPList list = SPContext.Current.Web.Lists[new Guid(listId)];
             SPQuery query = new SPQuery();
             query.RowLimit = (uint)10;
             query.RecurrenceOrderBy = true;
