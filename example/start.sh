@@ -13,8 +13,7 @@ mkdir -p "$STATE"
 cd "$ROOT"
 
 # 1. Build the solution when an assembly is missing or older than a source file.
-PARTS="FeatureReceiver:001_BlogWikiPocFeatureReceiver FieldTypes:002_BlogWikiPocFieldTypes Pages:003_BlogWikiPocPages
-TimeJob:004_BlogWikiPocTimeJob WebControls:005_BlogWikiPocWebControls WebParts:006_BlogWikiPocWebParts Common:007_BlogWikiPocCommon"
+PARTS="FeatureReceiver FieldTypes Pages TimeJob WebControls WebParts Common"
 SP_DLL=stubs/SharePoint/bin/Debug/net48/Microsoft.SharePoint.dll
 SQL_EXE=stubs/SqlServer/bin/Debug/net48/SqlServer.exe
 need_build=no
@@ -23,8 +22,8 @@ if [ ! -f "$SQL_EXE" ] || [ -n "$(find stubs/SqlServer -name '*.cs' -newer "$SQL
   need_build=yes
 fi
 for part in $PARTS; do
-  dll=${part#*:}/bin/Debug/net48/BlogWiki.Poc.${part%%:*}.dll
-  if [ ! -f "$dll" ] || [ -n "$(find "${part#*:}" stubs/SharePoint -name '*.cs' -newer "$dll" -not -path '*/obj/*' | head -1)" ]; then
+  dll=BlogWiki.Poc.$part/bin/Debug/net48/BlogWiki.Poc.$part.dll
+  if [ ! -f "$dll" ] || [ -n "$(find "BlogWiki.Poc.$part" stubs/SharePoint -name '*.cs' -newer "$dll" -not -path '*/obj/*' | head -1)" ]; then
     need_build=yes
   fi
 done
@@ -35,18 +34,18 @@ fi
 # 2. The site's bin: the project's assemblies and the SharePoint stand-in.
 mkdir -p "$EXAMPLE/bin" "$EXAMPLE/_layouts/WikiCategory" "$EXAMPLE/_layouts/1033"
 for part in $PARTS; do
-  cp "${part#*:}/bin/Debug/net48/BlogWiki.Poc.${part%%:*}.dll" "$EXAMPLE/bin/"
+  cp "BlogWiki.Poc.$part/bin/Debug/net48/BlogWiki.Poc.$part.dll" "$EXAMPLE/bin/"
 done
 cp "$SP_DLL" "$EXAMPLE/bin/"
 
-# 3. Markup SharePoint serves from _layouts: the 003 application pages and 006's Scroller.js.
-for page in 003_BlogWikiPocPages/src/*.aspx; do
+# 3. Markup SharePoint serves from _layouts: the Pages application pages and WebParts' Scroller.js.
+for page in BlogWiki.Poc.Pages/src/*.aspx; do
   if [ -f "$page" ]; then cp "$page" "$EXAMPLE/_layouts/WikiCategory/"; fi
 done
-if [ -f 006_BlogWikiPocWebParts/Scroller.js ]; then cp 006_BlogWikiPocWebParts/Scroller.js "$EXAMPLE/_layouts/1033/"; fi
+if [ -f BlogWiki.Poc.WebParts/Scroller.js ]; then cp BlogWiki.Poc.WebParts/Scroller.js "$EXAMPLE/_layouts/1033/"; fi
 
 # 4. The SQL Server stand-in on 127.0.0.1:1433 (stubs/SqlServer, built with the solution).
-mono "$SQL_EXE" 1433 "$ROOT/007_BlogWikiPocCommon/BlogWiki.sql" > "$STATE/sqlserver.log" 2>&1 &
+mono "$SQL_EXE" 1433 "$ROOT/BlogWiki.Poc.Common/BlogWiki.sql" > "$STATE/sqlserver.log" 2>&1 &
 echo $! > "$STATE/sqlserver.pid"
 i=0
 until (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null; do

@@ -49,7 +49,7 @@ namespace BlogWiki.Poc.Tests
         [Fact]
         public void BlogCKSReceiver_SwitchesDefaultMasterToMyBlogAndBack_LeavesOtherMasters()
         {
-            Guid id = Install("001_BlogWikiPocFeatureReceiver", "BlogCKS").Id;
+            Guid id = Install("BlogWiki.Poc.FeatureReceiver", "BlogCKS").Id;
             SPWeb blog = NewWeb("/personal/kim", "SPSPERS").Webs.Add("Blog", "Blog", "", 1033, "BLOG", false, false);
 
             blog.Features.Add(id);
@@ -67,7 +67,7 @@ namespace BlogWiki.Poc.Tests
         [Fact]
         public void BlogMySiteReceiver_SwitchesEachMasterOnItsOwn()
         {
-            Guid id = Install("001_BlogWikiPocFeatureReceiver", "BlogMySite").Id;
+            Guid id = Install("BlogWiki.Poc.FeatureReceiver", "BlogMySite").Id;
             SPWeb web = NewWeb("/personal/lee", "SPSPERS");
             web.CustomMasterUrl = "/personal/lee/_catalogs/masterpage/custom.master";
             web.Update();
@@ -87,7 +87,7 @@ namespace BlogWiki.Poc.Tests
         [Fact]
         public void BlogStatistic_KeepsOneJobWithItsSchedule_DeactivationRemovesOnlyIt()
         {
-            Guid id = Install("004_BlogWikiPocTimeJob", "BlogStatistic").Id;
+            Guid id = Install("BlogWiki.Poc.TimeJob", "BlogStatistic").Id;
             SPSite site = NewWeb("/", "BLOGWIKI.POC.BLOGPORTALTEMPLATE").Site;
             new BlogWiki.Poc.TimeJob.BlogStatisticJob("OtherJob", app).Update();
 
@@ -154,7 +154,7 @@ namespace BlogWiki.Poc.Tests
             for (int i = 0; i < 3; i++)
                 AddItem(comments, "댓글", null);
 
-            feature = CoreFarmTests.Install("004_BlogWikiPocTimeJob", "BlogStatistic");
+            feature = CoreFarmTests.Install("BlogWiki.Poc.TimeJob", "BlogStatistic");
             portal.Features.Add(feature.Id);
             job = app.JobDefinitions.Single(j => j.Name == "BlogStatisticsSumTimeJob");
         }

@@ -13,7 +13,7 @@ using Xunit;
 namespace BlogWiki.Poc.Tests
 {
     /// <summary>
-    /// Starts its own SQL Server stand-in (stubs/SqlServer) on a free port with 007_BlogWikiPocCommon/BlogWiki.sql,
+    /// Starts its own SQL Server stand-in (stubs/SqlServer) on a free port with BlogWiki.Poc.Common/BlogWiki.sql,
     /// so these tests need nothing else running, and stops it after.
     /// </summary>
     public sealed class SqlServerFixture : IDisposable
@@ -32,7 +32,7 @@ namespace BlogWiki.Poc.Tests
                 .Select(c => Path.Combine(root, "stubs", "SqlServer", "bin", c, "net48", "SqlServer.exe"))
                 .FirstOrDefault(File.Exists);
             if (exe == null) throw new InvalidOperationException("stubs/SqlServer is not built: run dotnet build BlogWiki.Poc.sln");
-            string schema = Path.Combine(root, "007_BlogWikiPocCommon", "BlogWiki.sql");
+            string schema = Path.Combine(root, "BlogWiki.Poc.Common", "BlogWiki.sql");
 
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

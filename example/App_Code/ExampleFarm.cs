@@ -38,7 +38,7 @@ namespace BlogWiki.Poc.Example
             get { return SPWebApplication.Lookup(new Uri(Url)); }
         }
 
-        /// <param name="repositoryRoot">the folder holding the numbered project folders (feature.xml files)</param>
+        /// <param name="repositoryRoot">the folder holding the project folders (feature.xml files)</param>
         public static void Create(string repositoryRoot)
         {
             lock (sync)
@@ -49,10 +49,10 @@ namespace BlogWiki.Poc.Example
             SPWebApplication webApp = WebApplication;
 
             // Features, as a solution deployment installs them.
-            SPFeatureDefinition blogCks = Install(repositoryRoot, "001_BlogWikiPocFeatureReceiver/features/BlogCKS/feature.xml");
-            SPFeatureDefinition blogMySite = Install(repositoryRoot, "001_BlogWikiPocFeatureReceiver/features/BlogMySite/feature.xml");
-            SPFeatureDefinition blogStatistic = Install(repositoryRoot, "004_BlogWikiPocTimeJob/features/BlogStatistic/feature.xml");
-            SPFeatureDefinition bestWiki = Install(repositoryRoot, "005_BlogWikiPocWebControls/features/BestWiki/feature.xml");
+            SPFeatureDefinition blogCks = Install(repositoryRoot, "BlogWiki.Poc.FeatureReceiver/features/BlogCKS/feature.xml");
+            SPFeatureDefinition blogMySite = Install(repositoryRoot, "BlogWiki.Poc.FeatureReceiver/features/BlogMySite/feature.xml");
+            SPFeatureDefinition blogStatistic = Install(repositoryRoot, "BlogWiki.Poc.TimeJob/features/BlogStatistic/feature.xml");
+            SPFeatureDefinition bestWiki = Install(repositoryRoot, "BlogWiki.Poc.WebControls/features/BestWiki/feature.xml");
 
             // ---- The blog portal: site collection "/", kim its owner (site admin), lee a user.
             SPSite portal = webApp.Sites.Add("/", "BlogWiki 포털", "블로그와 위키 포털", 1042,

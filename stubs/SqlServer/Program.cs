@@ -1,6 +1,6 @@
 // Stand-in for SQL Server: serves TDS 7.x on 127.0.0.1 over an in-memory SQLite database built from BlogWiki.sql.
 //
-//   mono SqlServer.exe [port] [schema.sql]        (port 1433 and ../007_BlogWikiPocCommon/BlogWiki.sql found upwards by default)
+//   mono SqlServer.exe [port] [schema.sql]        (port 1433 and ../BlogWiki.Poc.Common/BlogWiki.sql found upwards by default)
 //
 // At start the schema file is split into batches at GO lines. A CREATE PROCEDURE batch is kept (name, parameters, body);
 // every other batch (CREATE TABLE ...) runs on SQLite, where dbo is an attached in-memory database so dbo.Table works.
@@ -38,7 +38,7 @@ namespace BlogWiki.Poc.Stubs.SqlServer
             schema = schema ?? FindSchema();
             if (schema == null || !File.Exists(schema))
             {
-                Console.Error.WriteLine("SQL Server stand-in: schema file not found: " + (schema ?? "007_BlogWikiPocCommon/BlogWiki.sql"));
+                Console.Error.WriteLine("SQL Server stand-in: schema file not found: " + (schema ?? "BlogWiki.Poc.Common/BlogWiki.sql"));
                 return 2;
             }
 
@@ -78,7 +78,7 @@ namespace BlogWiki.Poc.Stubs.SqlServer
             foreach (string start in new[] { Directory.GetCurrentDirectory(), AppDomain.CurrentDomain.BaseDirectory })
                 for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
                 {
-                    string path = Path.Combine(dir.FullName, "007_BlogWikiPocCommon", "BlogWiki.sql");
+                    string path = Path.Combine(dir.FullName, "BlogWiki.Poc.Common", "BlogWiki.sql");
                     if (File.Exists(path)) return path;
                 }
             return null;
