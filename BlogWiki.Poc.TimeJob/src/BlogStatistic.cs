@@ -17,7 +17,7 @@ namespace BlogWiki.Poc.TimeJob
         /// Job name used both to find an existing job and to create a new one, so exactly one job
         /// with this name stays registered.
         /// </summary>
-        const string PROFILER_RUNFIRST = "BlogStatisticsSumTimeJob";
+        const string JOB_NAME = "BlogStatisticsSumTimeJob";
 
         public override void FeatureActivated(SPFeatureReceiverProperties properties)
         {
@@ -28,22 +28,21 @@ namespace BlogWiki.Poc.TimeJob
             {
                 // Deletes any job left over from an earlier activation, so activating again never
                 // leaves two copies running.
-                if (job.Name == PROFILER_RUNFIRST)
+                if (job.Name == JOB_NAME)
                     job.Delete();
             }
 
             // install the job
-            BlogStatisticJob runRuntwiceJob = new BlogStatisticJob(PROFILER_RUNFIRST, site.WebApplication);
+            BlogStatisticJob statisticJob = new BlogStatisticJob(JOB_NAME, site.WebApplication);
             // Fires every 30 minutes, between seconds 5 and 59 of the minute. Execute returns at
             // once except in the configured hour, so real work happens at most twice a day, in
             // that one hour.
-            SPMinuteSchedule schedule1 = new SPMinuteSchedule();
-            schedule1.BeginSecond = 5;
-            schedule1.EndSecond = 59;
-            schedule1.Interval = 30;
-            runRuntwiceJob.Schedule = schedule1;
-            runRuntwiceJob.Schedule = schedule1;
-            runRuntwiceJob.Update();
+            SPMinuteSchedule schedule = new SPMinuteSchedule();
+            schedule.BeginSecond = 5;
+            schedule.EndSecond = 59;
+            schedule.Interval = 30;
+            statisticJob.Schedule = schedule;
+            statisticJob.Update();
         }
 
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
@@ -55,7 +54,7 @@ namespace BlogWiki.Poc.TimeJob
             {
                 // Only jobs with this exact name are removed. Other jobs on the web application
                 // are not touched.
-                if (job.Name == PROFILER_RUNFIRST)
+                if (job.Name == JOB_NAME)
                     job.Delete();
             }
         }

@@ -54,21 +54,13 @@ namespace BlogWiki.Poc.TimeJob
                 {
                     if (feature.DefinitionId == new Guid("968D17A0-E51B-46e2-8EA9-901E96E835FA"))
                     {
-                        SPFeatureProperty sPFeatureProperty1 = feature.Definition.Properties["CommunityPortal"];
-                        SPFeatureProperty sPFeatureProperty2 = feature.Definition.Properties["MySiteCollection"];
-                        SPFeatureProperty sPFeatureProperty3 = feature.Definition.Properties["MyProfileSite"];
-                        SPFeatureProperty sPFeatureProperty4 = feature.Definition.Properties["DBConnection"];
-                        SPFeatureProperty sPFeatureProperty5 = feature.Definition.Properties["ExecuteHour"];
-                        SPFeatureProperty sPFeatureProperty6 = feature.Definition.Properties["QueryTerm"];
-                        SPFeatureProperty sPFeatureProperty7 = feature.Definition.Properties["ErrorLog"];
-
-                        strCommunityPortal = sPFeatureProperty1.Value;
-                        strMySiteCollection = sPFeatureProperty2.Value;
-                        strMyProfileSiteUrl = sPFeatureProperty3.Value;
-                        strConnection = sPFeatureProperty4.Value;
-                        strExecuteHour = sPFeatureProperty5.Value;
-                        strQueryTermDays = sPFeatureProperty6.Value;
-                        strErrorLog = sPFeatureProperty7.Value;
+                        strCommunityPortal = feature.Definition.Properties["CommunityPortal"].Value;
+                        strMySiteCollection = feature.Definition.Properties["MySiteCollection"].Value;
+                        strMyProfileSiteUrl = feature.Definition.Properties["MyProfileSite"].Value;
+                        strConnection = feature.Definition.Properties["DBConnection"].Value;
+                        strExecuteHour = feature.Definition.Properties["ExecuteHour"].Value;
+                        strQueryTermDays = feature.Definition.Properties["QueryTerm"].Value;
+                        strErrorLog = feature.Definition.Properties["ErrorLog"].Value;
                         break;
                     }
                 }
@@ -413,24 +405,24 @@ namespace BlogWiki.Poc.TimeJob
                                 // of the break at the end of this loop body.
                                 foreach (SPWeb oMySubWeb in webTemp.Webs)
                                 {
-                                    string oUserWebTemplate = string.Empty;
+                                    string oUserDisplayName = string.Empty;
                                     string oUserLoginName = string.Empty;
                                     int iVisitCount = 0;
-                                    int iViewCount = 0;
                                     int iPostCount = 0;
+                                    int iCommentCount = 0;
                                     int iBlogPoint = 0;
 
                                     foreach (SPList list in oMySubWeb.Lists)
                                     {
-                                        // The comments list count goes into iPostCount and the
-                                        // posts list count into iViewCount. When a web has several
+                                        // The comments list count goes into iCommentCount and the
+                                        // posts list count into iPostCount. When a web has several
                                         // lists of one kind, the last one enumerated wins.
                                         if (list.BaseTemplate == SPListTemplateType.Comments)
                                         {
                                             SPQuery query = new SPQuery();
                                             query.Query = "<OrderBy><FieldRef Name=\"Created\" /></OrderBy>";
                                             SPListItemCollection items = list.GetItems(query);
-                                            iPostCount = items.Count;
+                                            iCommentCount = items.Count;
                                         }
 
                                         if (list.BaseTemplate == SPListTemplateType.Posts)
@@ -438,7 +430,7 @@ namespace BlogWiki.Poc.TimeJob
                                             SPQuery query = new SPQuery();
                                             query.Query = "<OrderBy><FieldRef Name=\"Created\" /></OrderBy>";
                                             SPListItemCollection items = list.GetItems(query);
-                                            iViewCount = items.Count;
+                                            iPostCount = items.Count;
                                         }
                                     }
 
@@ -449,7 +441,7 @@ namespace BlogWiki.Poc.TimeJob
                                     {
                                         if (userTemp.IsSiteAdmin)
                                         {
-                                            oUserWebTemplate = "[" + userTemp.Name + "]";
+                                            oUserDisplayName = "[" + userTemp.Name + "]";
                                             oUserLoginName = userTemp.LoginName.Split('\\').Length > 1 ? userTemp.LoginName.Split('\\')[1] : userTemp.LoginName;
                                             break;
                                         }
@@ -490,13 +482,13 @@ namespace BlogWiki.Poc.TimeJob
 
                                     // For example, 3 comments, 5 posts and 10 visits give a score
                                     // of 18. A blog with no matching lists or visit data scores 0.
-                                    iBlogPoint = iPostCount + iViewCount + iVisitCount;
+                                    iBlogPoint = iCommentCount + iPostCount + iVisitCount;
 
                                     List<SqlParameter> paramPersonalData = new List<SqlParameter>();
                                     // The name is the owner's display name in brackets, a space,
                                     // then the blog title. With no site admin it starts with a
                                     // space.
-                                    paramPersonalData.Add(new SqlParameter("@BlogName", oUserWebTemplate + " " + oMySubWeb.Title));
+                                    paramPersonalData.Add(new SqlParameter("@BlogName", oUserDisplayName + " " + oMySubWeb.Title));
                                     paramPersonalData.Add(new SqlParameter("@BlogUrl", oMySubWeb.Url));
                                     paramPersonalData.Add(new SqlParameter("@BlogPoint", iBlogPoint));
                                     paramPersonalData.Add(new SqlParameter("@UpdateDate", DateTime.Now.ToShortDateString()));
@@ -516,21 +508,21 @@ namespace BlogWiki.Poc.TimeJob
         /// Appends one line to a per-day file such as ErrorLog2024-01-31.txt inside the given
         /// folder, creating the folder when it is missing.
         /// </summary>
-        private void StreamLog(string strErrorLog, string ex)
+        private void StreamLog(string strErrorLog, string strMessage)
         {
             if (!Directory.Exists(strErrorLog))
             {
-                DirectoryInfo di = Directory.CreateDirectory(strErrorLog);
+                Directory.CreateDirectory(strErrorLog);
             }
 
             FileStream fs;
             // OpenOrCreate does not truncate. The seek to the end is what makes each write append
             // instead of overwriting the start of the file.
             fs = new FileStream(strErrorLog + "\\ErrorLog" + DateTime.Today.ToString("yyyy-MM-dd") + ".txt", FileMode.OpenOrCreate, FileAccess.Write);
-            StreamWriter m_streamWriter = new StreamWriter(fs);
-            m_streamWriter.BaseStream.Seek(0, SeekOrigin.End);
-            m_streamWriter.WriteLine(String.Format("Time : {0}, Log : {1} \n", DateTime.Now.ToString(), ex));
-            m_streamWriter.Close();
+            StreamWriter streamWriter = new StreamWriter(fs);
+            streamWriter.BaseStream.Seek(0, SeekOrigin.End);
+            streamWriter.WriteLine(String.Format("Time : {0}, Log : {1} \n", DateTime.Now.ToString(), strMessage));
+            streamWriter.Close();
         }
     }
 }
