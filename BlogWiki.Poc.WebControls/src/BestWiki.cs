@@ -37,10 +37,6 @@ namespace BlogWiki.Poc.WebControls
                 Guid _ID = new Guid(BestWikiID);
                 SPFeature feature = SPContext.Current.Web.Features[_ID];
 
-                if (feature == null)
-                {
-                    feature = SPContext.Current.Web.Features[_ID];
-                }
                 if (feature == null) //이 기능이 하나의 Feature를 갖는다.
                 {
                     return false; 

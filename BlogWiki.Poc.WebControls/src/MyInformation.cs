@@ -130,15 +130,14 @@ namespace BlogWiki.Poc.WebControls
         /// </summary>
         private void GetTeamBlogs()
         {
-            SPSecurity.CodeToRunElevated SPElevate = null;
-
             _ddlQuickTeamBlog.Items.Add(new ListItem("-- 팀 블로그 바로가기--", ""));
 
             try
             {
                 // Runs elevated so every subsite can be listed, then keeps only blogs whose pages
-                // the current user may view.
-                if (SPElevate == null) SPElevate = delegate()
+                // the current user may view. Any error is swallowed, so the list may end up holding
+                // only the placeholder.
+                SPSecurity.RunWithElevatedPrivileges(delegate()
                 {
                     using (SPSite ESite = new SPSite(SPContext.Current.Web.Url))
                     using (SPWeb EWeb = ESite.OpenWeb())
@@ -157,10 +156,7 @@ namespace BlogWiki.Poc.WebControls
                             }
                         }
                     }
-                };
-
-                // Any error is swallowed, so the list may end up holding only the placeholder.
-                SPSecurity.RunWithElevatedPrivileges(SPElevate);
+                });
 
             }
             catch
@@ -175,12 +171,11 @@ namespace BlogWiki.Poc.WebControls
         /// </summary>
         private string ConfirmBlog(string strBlogUrl)
         {
-            SPSecurity.CodeToRunElevated SPElevate = null;
             string BlogUrl = string.Empty;
 
             try
             {
-                if (SPElevate == null) SPElevate = delegate()
+                SPSecurity.RunWithElevatedPrivileges(delegate()
                 {
                     using (SPSite ESite = new SPSite(strBlogUrl))
                     using (SPWeb EWeb = ESite.OpenWeb())
@@ -196,9 +191,7 @@ namespace BlogWiki.Poc.WebControls
                             }
                         }
                     }
-                };
-
-                SPSecurity.RunWithElevatedPrivileges(SPElevate);
+                });
             }
             catch
             {

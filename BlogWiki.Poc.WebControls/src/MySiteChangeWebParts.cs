@@ -40,17 +40,13 @@ namespace BlogWiki.Poc.WebControls
                         // The parts are copied into a list first, because deleting or moving while
                         // iterating mgr.WebParts would change the collection being looped over.
                         List<Microsoft.SharePoint.WebPartPages.WebPart> wpReadyList = new List<Microsoft.SharePoint.WebPartPages.WebPart>();
-                        Microsoft.SharePoint.WebPartPages.WebPart oWebPart;
                         foreach (Microsoft.SharePoint.WebPartPages.WebPart webPart in mgr.WebParts)
                         {
-                            oWebPart = webPart;
-                            wpReadyList.Add(oWebPart);
+                            wpReadyList.Add(webPart);
                         }
 
-                        foreach (Microsoft.SharePoint.WebPartPages.WebPart wp in wpReadyList)
+                        foreach (Microsoft.SharePoint.WebPartPages.WebPart oWebPart in wpReadyList)
                         {
-                            oWebPart = wp;
-
                             //삭제할 웹파트
                             if (oWebPart.Title.Contains("Get Started with My Site") ||
                             oWebPart.Title.Contains("RSS Viewer") ||

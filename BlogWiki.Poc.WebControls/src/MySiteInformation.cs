@@ -22,10 +22,9 @@ namespace BlogWiki.Poc.WebControls
             string loginName = string.Empty;
             string picUrl = string.Empty;
 
-            string LoginName;
-            LoginName = (this.Page.Request.Params["accountname"] != null ? this.Page.Request.Params["accountname"] : "");
+            string accountName = (this.Page.Request.Params["accountname"] != null ? this.Page.Request.Params["accountname"] : "");
 
-            if (LoginName == "")
+            if (accountName == "")
             {
                 name = Poc.Common.ProfileHelper.GetProfileInfo("PreferredName");                                        //내 마이사이트 가져옴(UserProfile)
                 loginName = Poc.Common.ProfileHelper.GetProfileInfo("AccountName");                                     //UserProfile 사용자 로그인ID 가져옴
@@ -34,11 +33,10 @@ namespace BlogWiki.Poc.WebControls
             }
             else
             {
-                name = Poc.Common.ProfileHelper.GetProfileByLoginID(LoginName, "PreferredName");                                       //내 마이사이트 가져옴(UserProfile)
-                loginName = Poc.Common.ProfileHelper.GetProfileByLoginID(LoginName, "AccountName");                                    //UserProfile 사용자 로그인ID 가져옴
+                name = Poc.Common.ProfileHelper.GetProfileByLoginID(accountName, "PreferredName");                                       //내 마이사이트 가져옴(UserProfile)
+                loginName = Poc.Common.ProfileHelper.GetProfileByLoginID(accountName, "AccountName");                                    //UserProfile 사용자 로그인ID 가져옴
                 loginName = loginName.Split(new char[] { '\\' }).Length <= 1 ? loginName : loginName.Split(new char[] { '\\' })[1];         //UserProfile 사용자 로그인ID 도메인 제거
-                // Unlike the name and login, the picture URL is looked up by the raw query value.
-                picUrl = Poc.Common.ProfileHelper.GetProfileByLoginID(LoginName, "PictureURL");
+                picUrl = Poc.Common.ProfileHelper.GetProfileByLoginID(accountName, "PictureURL");
             }
 
             //사용자정보 사진 URL

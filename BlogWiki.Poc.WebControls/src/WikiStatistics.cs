@@ -29,9 +29,9 @@ namespace BlogWiki.Poc.WebControls
             // A fresh SPSite/SPWeb is opened from the current URL so it can be disposed here;
             // SPContext.Current.Web itself must not be disposed.
             using (SPSite spSite = new SPSite(SPContext.Current.Web.Url))
-            using (SPWeb site = spSite.OpenWeb())
+            using (SPWeb web = spSite.OpenWeb())
             {
-                foreach (SPList lst in site.Lists)
+                foreach (SPList lst in web.Lists)
                 {
                     // Matching is by list title, so a renamed or localized list leaves all three
                     // counts empty rather than zero.

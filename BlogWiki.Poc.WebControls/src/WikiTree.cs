@@ -124,14 +124,13 @@ namespace BlogWiki.Poc.WebControls
         /// </summary>
         private string FullNodeText(TreeNode node)
         {
-            string url = string.Empty;
-            url = node.Text;
+            string path = node.Text;
             while (node.Parent != null)
             {
-                url = node.Parent.Text + ">" + url;
+                path = node.Parent.Text + ">" + path;
                 node = node.Parent;
             }
-            return url;
+            return path;
         }
 
         /// <summary>
@@ -158,7 +157,7 @@ namespace BlogWiki.Poc.WebControls
                             // failing the page.
                             return;
                         }
-                        System.Xml.XmlNodeList categoryList = xmlDoc.SelectNodes(string.Format("/WikiCategories/Category[@pid='']"));  //<---실제 포함된 자식 노드
+                        System.Xml.XmlNodeList categoryList = xmlDoc.SelectNodes("/WikiCategories/Category[@pid='']");  //<---실제 포함된 자식 노드
 
                         foreach (XmlNode xnode in categoryList)
                         {
