@@ -140,16 +140,16 @@ namespace BlogWiki.Poc.WebParts
         /// <summary>
         /// Overload that always renders the active form of the button (nGubn 1).
         /// </summary>
-        private string PagingButtonGen(string item, string sPrevActivateImg, string sPrevDeActivateImg)
+        private string PagingButtonGen(string item, string sActivateImg, string sDeActivateImg)
         {
-            return this.PagingButtonGen(item, 1, sPrevActivateImg, sPrevDeActivateImg);
+            return this.PagingButtonGen(item, 1, sActivateImg, sDeActivateImg);
         }
 
         /// <summary>
         /// nGubn 2 renders the disabled form and any other value the active one. In Text mode the
         /// label is used; in Image mode the label is ignored and one of the two image URLs is used.
         /// </summary>
-        private string PagingButtonGen(string item, int nGubn, string sPrevActivateImg, string sPrevDeActivateImg)
+        private string PagingButtonGen(string item, int nGubn, string sActivateImg, string sDeActivateImg)
         {
             if (this.PagingType == PagingFormat.Text)
             {
@@ -164,11 +164,11 @@ namespace BlogWiki.Poc.WebParts
             {
                 if (nGubn == 2)
                 {
-                    item = sPrevDeActivateImg;
+                    item = sDeActivateImg;
                 }
                 else
                 {
-                    item = sPrevActivateImg;
+                    item = sActivateImg;
                 }
                 return string.Format(this._sHtmlImageFormat, item);
             }
@@ -180,7 +180,6 @@ namespace BlogWiki.Poc.WebParts
         /// <param name="output">HTML output용 HtmlTextWriter</param>
         protected override void Render(HtmlTextWriter output)
         {
-            string[] strArray;
             // Nothing is rendered when TotalCount or CurrentPage is 0. PageSize and PageWidth must
             // be non-zero, or the divisions below throw.
             if (this.TotalCount != 0)
@@ -196,27 +195,26 @@ namespace BlogWiki.Poc.WebParts
                 }
                 if (this.CurrentPage != 0)
                 {
-                    int num;
-                    // num is the last page of the previous block, so the current block starts at
-                    // num + 1. With width 10, page 10 gives 0 (pages 1-10), and page 11 or 15
+                    int nPrevBlockLastPage;
+                    // nPrevBlockLastPage is the last page of the previous block, so the current
+                    // block starts at nPrevBlockLastPage + 1. With width 10, page 10 gives 0 (pages 1-10), and page 11 or 15
                     // gives 10 (pages 11-20).
                     if ((this.CurrentPage % this.PageWidth) == 0)
                     {
-                        num = ((this.CurrentPage / this.PageWidth) * this.PageWidth) - this.PageWidth;
+                        nPrevBlockLastPage = ((this.CurrentPage / this.PageWidth) * this.PageWidth) - this.PageWidth;
                     }
                     else
                     {
-                        num = (this.CurrentPage / this.PageWidth) * this.PageWidth;
+                        nPrevBlockLastPage = (this.CurrentPage / this.PageWidth) * this.PageWidth;
                     }
                     // The first page of the next block, used as the target of the Next button;
                     // page 15 gives 21.
-                    int num2 = (num + this.PageWidth) + 1;
-                    output.Write("<table cellSpacing=\"0\" cellPadding=\"0\" width=\"100%\" align=\"center\" border=\"0\" class=\"" + this.CssClass.ToString() + "\">\n");
+                    int nNextBlockFirstPage = (nPrevBlockLastPage + this.PageWidth) + 1;
+                    output.Write("<table cellSpacing=\"0\" cellPadding=\"0\" width=\"100%\" align=\"center\" border=\"0\" class=\"" + this.CssClass + "\">\n");
                     output.Write("  <tr>\n");
                     if (this._bPageVisible)
                     {
-                        strArray = new string[] { "    <td align=\"left\" width=\"20%\" valign=\"center\">&nbsp;<B><font color = \"#2DA7AC\">", this.CurrentPage.ToString(), "</font> / ", this._ntotalPage.ToString(), "</B> <font color=\"silver\">Page</font></td>\n" };
-                        output.Write(string.Concat(strArray));
+                        output.Write("    <td align=\"left\" width=\"20%\" valign=\"center\">&nbsp;<B><font color = \"#2DA7AC\">" + this.CurrentPage + "</font> / " + this._ntotalPage + "</B> <font color=\"silver\">Page</font></td>\n");
                         output.Write("    <td align=\"center\" width=\"60%\" valign=\"center\">\n");
                     }
                     else
@@ -225,7 +223,7 @@ namespace BlogWiki.Poc.WebParts
                         output.Write("    <td align=\"" + this._CtrlAlign + "\" width=\"100%\" valign=\"center\">\n");
                     }
                     // In the first block, First and Prev are shown disabled with no link.
-                    if (num == 0)
+                    if (nPrevBlockLastPage == 0)
                     {
                         output.Write(this.PagingButtonGen(this.First, 2, this.FirstActivateImageUrl, this.FirstDeActivateImageUrl));
                         output.Write(" ");
@@ -234,8 +232,7 @@ namespace BlogWiki.Poc.WebParts
                     else
                     {
                         output.Write("<a href=\"");
-                        int num3 = 1;
-                        output.Write(this.Page.ClientScript.GetPostBackClientHyperlink(this, num3.ToString()));
+                        output.Write(this.Page.ClientScript.GetPostBackClientHyperlink(this, "1"));
                         output.Write("\">");
                         output.Write(this.PagingButtonGen(this.First, this.FirstActivateImageUrl, this.FirstDeActivateImageUrl));
                         output.Write("</a>");
@@ -243,17 +240,17 @@ namespace BlogWiki.Poc.WebParts
                         output.Write("<a href=\"");
                         // Prev jumps to the last page of the previous block, not to CurrentPage -
                         // 1.
-                        output.Write(this.Page.ClientScript.GetPostBackClientHyperlink(this, num.ToString()));
+                        output.Write(this.Page.ClientScript.GetPostBackClientHyperlink(this, nPrevBlockLastPage.ToString()));
                         output.Write("\">");
                         output.Write(this.PagingButtonGen(this.PrevPage, this.PrevActivateImageUrl, this.PrevDeActivateImageUrl));
                         output.Write("</a>");
                     }
                     output.Write(" ");
                     output.Write("<span id=\"" + this.ID + "\">");
-                    int num4 = num + 1;
+                    int nBlockFirstPage = nPrevBlockLastPage + 1;
                     // The loop ends early once it reaches the last page, so a short final block
                     // shows only the pages that exist.
-                    for (int i = num4; i < (num4 + this.PageWidth) && i <= this._ntotalPage; i++)
+                    for (int i = nBlockFirstPage; i < (nBlockFirstPage + this.PageWidth) && i <= this._ntotalPage; i++)
                     {
                         if (i == this.CurrentPage)
                         {
@@ -278,7 +275,7 @@ namespace BlogWiki.Poc.WebParts
                     output.Write("</span>");
                     // Next and Last are disabled when the next block would start past the last
                     // page. For 95 items at size 10 on page 5, 11 > 10, so both are disabled.
-                    if (num2 > this._ntotalPage)
+                    if (nNextBlockFirstPage > this._ntotalPage)
                     {
                         output.Write(this.PagingButtonGen(this.NextPage, 2, this.NextActivateImageUrl, this.NextDeActivateImageUrl));
                         output.Write(" ");
@@ -287,7 +284,7 @@ namespace BlogWiki.Poc.WebParts
                     else
                     {
                         output.Write("<a href=\"");
-                        output.Write(this.Page.ClientScript.GetPostBackClientHyperlink(this, num2.ToString()));
+                        output.Write(this.Page.ClientScript.GetPostBackClientHyperlink(this, nNextBlockFirstPage.ToString()));
                         output.Write("\">");
                         output.Write(this.PagingButtonGen(this.NextPage, this.NextActivateImageUrl, this.NextDeActivateImageUrl));
                         output.Write("</a>");
@@ -301,8 +298,7 @@ namespace BlogWiki.Poc.WebParts
                     output.Write("    </td>\n");
                     if (this._bPageVisible)
                     {
-                        strArray = new string[] { "    <td width=\"20%\" align=\"right\"><B>", this.TotalCaption, " <font color = \"#2DA7AC\">", this.TotalCount.ToString(), "</font></B>&nbsp;</td>\n" };
-                        output.Write(string.Concat(strArray));
+                        output.Write("    <td width=\"20%\" align=\"right\"><B>" + this.TotalCaption + " <font color = \"#2DA7AC\">" + this.TotalCount + "</font></B>&nbsp;</td>\n");
                     }
                     else
                     {

@@ -55,7 +55,7 @@ namespace  BlogWiki.Poc.WebParts
             if (listId == string.Empty) return new List<ImagesItem>(); // no picture library: an empty gallery
             SPList list = SPContext.Current.Web.Lists[new Guid(listId)];
             SPQuery query = new SPQuery();
-            query.RowLimit = (uint)10;
+            query.RowLimit = 10;
             query.RecurrenceOrderBy = true;
             query.Query = "<OrderBy><FieldRef Name=\"ID\" Ascending=\"FALSE\" /></OrderBy>";
             query.ViewAttributes = "Scope=\"Recursive\"";

@@ -19,8 +19,7 @@ namespace BlogWiki.Poc.WebParts
 		    SPSiteDataQuery query = new SPSiteDataQuery();
 		    query.Lists = "<Lists ServerTemplate=\"119\" />";
 		    query.RowLimit = 7;
-		    string tempStr = "<OrderBy><FieldRef Name=\"Created\" Ascending=\"FALSE\" /></OrderBy>";
-		    query.Query = tempStr;
+		    query.Query = "<OrderBy><FieldRef Name=\"Created\" Ascending=\"FALSE\" /></OrderBy>";
 		    query.ViewFields ="<FieldRef Name=\"ID\" />"+
 		                      "<FieldRef Name=\"FileLeafRef\" />"+
 		                      "<FieldRef Name=\"FileRef\" />"+
@@ -33,8 +32,6 @@ namespace BlogWiki.Poc.WebParts
 		protected override void CreateChildControls()
         {
             DataTable dt = GetWikiData();
-            
-            SPWeb web = SPContext.Current.Web;
 
             // HTML 소스에서 CSS 파일 끌어다 쓰는 방법
             CssLink link = new CssLink();
@@ -53,21 +50,21 @@ namespace BlogWiki.Poc.WebParts
 			sbHtmlSrc.AppendLine("    <td align=\"left\" valign=\"top\">");
 			sbHtmlSrc.AppendLine("      <table width=\"355\" border=\"0\" cellspacing=\"0\" cellpadding=\"0\">");
 
-			    SPFieldMultiColumnValue spTemp;
+			    SPFieldMultiColumnValue spTitle;
 			    string title;
 			    
-			    SPFieldMultiColumnValue spTemp2;
+			    SPFieldMultiColumnValue spUrl;
 			    string url;
 			    
 			    DateTime created;			
 			    
 				foreach (DataRow dr in dt.Rows)
                 {
-					spTemp = new SPFieldMultiColumnValue(dr["FileLeafRef"].ToString());
-	                title =  spTemp[1].Replace(".aspx", "");
+					spTitle = new SPFieldMultiColumnValue(dr["FileLeafRef"].ToString());
+	                title =  spTitle[1].Replace(".aspx", "");
 	                
-	                spTemp2 = new SPFieldMultiColumnValue(dr["FileRef"].ToString());
-	                url = "/"+spTemp2[1];
+	                spUrl = new SPFieldMultiColumnValue(dr["FileRef"].ToString());
+	                url = "/"+spUrl[1];
 	                
 	                created  = Convert.ToDateTime(dr["Created"]);
 					

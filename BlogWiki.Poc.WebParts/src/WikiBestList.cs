@@ -48,7 +48,7 @@ namespace BlogWiki.Poc.WebParts
                 {
                     if (web.Properties.ContainsKey(BestWikiKey))
                     {
-                        sXmlData = ((System.Collections.Specialized.StringDictionary)(web.Properties))[BestWikiKey].ToString();
+                        sXmlData = web.Properties[BestWikiKey].ToString();
                     }
                 }
             }

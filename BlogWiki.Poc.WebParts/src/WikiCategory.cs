@@ -59,7 +59,7 @@ namespace BlogWiki.Poc.WebParts
             _sbRenderSource.Append("  </tr>");
             if(SPContext.Current.Web.Properties.ContainsKey(_keyWikiCategory))
             {
-                sXmlData = ((System.Collections.Specialized.StringDictionary)(SPContext.Current.Web.Properties))[_keyWikiCategory].ToString();
+                sXmlData = SPContext.Current.Web.Properties[_keyWikiCategory].ToString();
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.LoadXml(sXmlData);
                 XmlNodeList xNodesKey = xDoc.SelectNodes("/WikiCategories/Category[@pid='']");

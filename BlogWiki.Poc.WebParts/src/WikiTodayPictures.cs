@@ -164,7 +164,7 @@ namespace BlogWiki.Poc.WebParts
                             // The property is missing or empty when no featured pages were saved;
                             // that case and unparsable XML both leave wikiContent null, so only
                             // placeholders are shown.
-                            string oldWikiContent = ((System.Collections.Specialized.StringDictionary)(web.Properties))[WikiTodayPictures.BestWikiKey];
+                            string oldWikiContent = web.Properties[WikiTodayPictures.BestWikiKey];
 
                             if (!String.IsNullOrEmpty(oldWikiContent))
                             {
