@@ -203,17 +203,17 @@ namespace BlogWiki.Poc.Pages
                     iCount = 0;
                     foreach (XmlNode node in sbNodeLists)
                     {
-                        string sSblingCategory = node.FirstChild.Value;
-                        string sSblingCategoryUrl = SPContext.Current.Web.Url + "/_layouts/WikiCategory/FindWikiCategory.aspx?key=";
-                        string sTempParentName = string.IsNullOrEmpty(sParentName) ? sSblingCategory : sParentName + ">" + sSblingCategory;
-                        sSblingCategoryUrl += SPEncode.UrlEncode(sTempParentName);
-                        sSblingCategory = SPEncode.HtmlEncode(sSblingCategory);
+                        string sSiblingCategory = node.FirstChild.Value;
+                        string sSiblingCategoryUrl = SPContext.Current.Web.Url + "/_layouts/WikiCategory/FindWikiCategory.aspx?key=";
+                        string sTempParentName = string.IsNullOrEmpty(sParentName) ? sSiblingCategory : sParentName + ">" + sSiblingCategory;
+                        sSiblingCategoryUrl += SPEncode.UrlEncode(sTempParentName);
+                        sSiblingCategory = SPEncode.HtmlEncode(sSiblingCategory);
                         
                         // Every entry except the last gets a comma for the rendered list.
                         if (sbNodeLists.Count - 1 > iCount)
-                            sSblingCategory += ",";
+                            sSiblingCategory += ",";
 
-                        SiblingCategories.Add(new CategoryInfo(sSblingCategoryUrl, sSblingCategory));
+                        SiblingCategories.Add(new CategoryInfo(sSiblingCategoryUrl, sSiblingCategory));
 
                         iCount++;
                     }
@@ -313,8 +313,8 @@ namespace BlogWiki.Poc.Pages
                     // becomes "Page".
                     dataRecord["FileLeafRef"] = spTitle[1].ToString().Replace(".aspx", string.Empty);
 
-                    SPFieldMultiColumnValue spModifyer = new SPFieldMultiColumnValue(dataRecord["Author"].ToString());
-                    dataRecord["Author"] = spModifyer[1].ToString();
+                    SPFieldMultiColumnValue spAuthor = new SPFieldMultiColumnValue(dataRecord["Author"].ToString());
+                    dataRecord["Author"] = spAuthor[1].ToString();
 
                     //문서 링크 수정
                     SPFieldMultiColumnValue spURL = new SPFieldMultiColumnValue(dataRecord["FileRef"].ToString());

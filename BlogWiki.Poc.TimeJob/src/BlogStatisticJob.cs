@@ -200,8 +200,7 @@ namespace BlogWiki.Poc.TimeJob
             {
                 if (dtTagCnt.Rows.Count == 0)
                 {
-                    DataRow rowCnt;
-                    rowCnt = dtTagCnt.NewRow();
+                    DataRow rowCnt = dtTagCnt.NewRow();
                     rowCnt["Category"] = lisTags[i].ToString();
                     rowCnt["Count"] = 0;
                     dtTagCnt.Rows.Add(rowCnt);
@@ -219,8 +218,7 @@ namespace BlogWiki.Poc.TimeJob
 
                     if (!existCategory)
                     {
-                        DataRow rowCnt;
-                        rowCnt = dtTagCnt.NewRow();
+                        DataRow rowCnt = dtTagCnt.NewRow();
                         rowCnt["Category"] = lisTags[i].ToString();
                         rowCnt["Count"] = 0;
                         dtTagCnt.Rows.Add(rowCnt);
@@ -305,8 +303,7 @@ namespace BlogWiki.Poc.TimeJob
                 {
                     if (dtTeamBlogRank.Rows.Count == 0)
                     {
-                        DataRow rowTeam;
-                        rowTeam = dtTeamBlogRank.NewRow();
+                        DataRow rowTeam = dtTeamBlogRank.NewRow();
                         rowTeam["BlogID"] = postRow["WebID"].ToString();
                         rowTeam["BlogName"] = temp.Title;
                         rowTeam["BlogUrl"] = temp.Url;
@@ -323,8 +320,7 @@ namespace BlogWiki.Poc.TimeJob
                             System.Data.DataRow[] rtTeam = dtTeamBlogRank.Select("BlogName='" + temp.Title.Replace("'", "''") + "'");
                             if (rtTeam.Length == 0)
                             {
-                                DataRow rowTeam;
-                                rowTeam = dtTeamBlogRank.NewRow();
+                                DataRow rowTeam = dtTeamBlogRank.NewRow();
                                 rowTeam["BlogID"] = postRow["WebID"].ToString();
                                 rowTeam["BlogName"] = temp.Title;
                                 rowTeam["BlogUrl"] = temp.Url;
@@ -339,9 +335,8 @@ namespace BlogWiki.Poc.TimeJob
 
             for (int i = 0; i < dtTeamBlogRank.Rows.Count; i++)
             {
-                DataRow[] rtTeam;
                 // The count is the number of query rows whose WebID equals the stored blog id.
-                rtTeam = dtAllPost.Select("WebID='" + dtTeamBlogRank.Rows[i]["BlogID"] + "'");
+                DataRow[] rtTeam = dtAllPost.Select("WebID='" + dtTeamBlogRank.Rows[i]["BlogID"] + "'");
                 dtTeamBlogRank.Rows[i]["PostCnt"] = rtTeam.Length;
 
                 List<SqlParameter> paramTeamData = new List<SqlParameter>();
@@ -515,10 +510,9 @@ namespace BlogWiki.Poc.TimeJob
                 Directory.CreateDirectory(strErrorLog);
             }
 
-            FileStream fs;
             // OpenOrCreate does not truncate. The seek to the end is what makes each write append
             // instead of overwriting the start of the file.
-            fs = new FileStream(strErrorLog + "\\ErrorLog" + DateTime.Today.ToString("yyyy-MM-dd") + ".txt", FileMode.OpenOrCreate, FileAccess.Write);
+            FileStream fs = new FileStream(strErrorLog + "\\ErrorLog" + DateTime.Today.ToString("yyyy-MM-dd") + ".txt", FileMode.OpenOrCreate, FileAccess.Write);
             StreamWriter streamWriter = new StreamWriter(fs);
             streamWriter.BaseStream.Seek(0, SeekOrigin.End);
             streamWriter.WriteLine(String.Format("Time : {0}, Log : {1} \n", DateTime.Now.ToString(), strMessage));

@@ -70,7 +70,7 @@ namespace BlogWiki.Poc.WebControls
                     }
 
                     //현재 클릭한 항목의 Item이 가진 아이디를 구함
-                    string tID = ((SPListItem)this.ListItem).ID.ToString();
+                    string tID = this.ListItem.ID.ToString();
                     string LID = this.ListId.ToString();
                     string nodeXpath = string.Format("/Contents/content[@id='{0}' and @Listid ='{1}']", tID, LID);
 
@@ -97,7 +97,7 @@ namespace BlogWiki.Poc.WebControls
                         {
                             XmlNode xn = xdoc.CreateElement("content");
 
-                            SPFieldMultiColumnValue oSPFieldMultiColumnValue = new SPFieldMultiColumnValue(((SPListItem)this.ListItem)[SPBuiltInFieldId.FileLeafRef].ToString());
+                            SPFieldMultiColumnValue oSPFieldMultiColumnValue = new SPFieldMultiColumnValue(this.ListItem[SPBuiltInFieldId.FileLeafRef].ToString());
                             string SCPageName = oSPFieldMultiColumnValue[oSPFieldMultiColumnValue.Count - 1].Replace(".aspx", "");
 
                             XmlAttribute Title = xdoc.CreateAttribute("title");
@@ -107,7 +107,7 @@ namespace BlogWiki.Poc.WebControls
                             XmlAttribute listid = xdoc.CreateAttribute("Listid");
                             listid.Value = LID;
                             XmlAttribute tdate = xdoc.CreateAttribute("Date");
-                            tdate.Value = ((DateTime)((SPListItem)this.ListItem)[SPBuiltInFieldId.Created]).ToLongDateString();
+                            tdate.Value = ((DateTime)this.ListItem[SPBuiltInFieldId.Created]).ToLongDateString();
                             xn.Attributes.Append(Title);
                             xn.Attributes.Append(id);
                             xn.Attributes.Append(listid);

@@ -123,10 +123,9 @@ namespace BlogWiki.Poc.WebControls
                 if (DateTime.Now.ToString("yyyy-MM-dd") == nodeToday.Attributes["date"].Value)
                 {
                     //당일 방문자인 경우
-                    XmlNodeList lodeToday;
-                    lodeToday = nodeToday.SelectNodes(string.Format("//user[@name=\"{0}\"]", SPContext.Current.Web.CurrentUser.LoginName));
+                    XmlNodeList userToday = nodeToday.SelectNodes(string.Format("//user[@name=\"{0}\"]", SPContext.Current.Web.CurrentUser.LoginName));
 
-                    if (lodeToday.Count == 0)
+                    if (userToday.Count == 0)
                     {
                         XmlNode node = sXmlDoc.CreateElement("user");
                         XmlAttribute aname = sXmlDoc.CreateAttribute("name");

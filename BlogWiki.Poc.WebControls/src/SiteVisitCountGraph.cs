@@ -39,7 +39,7 @@ namespace BlogWiki.Poc.WebControls
         protected override void Render(HtmlTextWriter writer)
         {
             bool ChkProperty = false;
-            List<KeyValuePair<string, int>> DicList = new List<KeyValuePair<string, int>>();
+            List<KeyValuePair<string, int>> DayCntList = new List<KeyValuePair<string, int>>();
 
             SPSecurity.RunWithElevatedPrivileges(delegate
             {
@@ -52,7 +52,7 @@ namespace BlogWiki.Poc.WebControls
                     {
                         web.AllowUnsafeUpdates = true;
 
-                        DicList = SetVisitCounting(web, ChkProperty);
+                        DayCntList = SetVisitCounting(web, ChkProperty);
 
                         web.AllowUnsafeUpdates = false;
 
@@ -66,11 +66,11 @@ namespace BlogWiki.Poc.WebControls
                         writer.Write("              <tr height='130'>");
                         
                         int i = 1;
-                        foreach (KeyValuePair<string, int> item in DicList)
+                        foreach (KeyValuePair<string, int> item in DayCntList)
                         {
                             string width = string.Empty;
                             int imgHeight = (item.Value * 5) > 100 ? 100 : (item.Value * 5);
-                            if (DicList.Count > i) width = "width='40px'";
+                            if (DayCntList.Count > i) width = "width='40px'";
                             
                             writer.Write("<td valign='bottom' align='left' "+width+">");
                             writer.Write("  <table border='0' cellpadding='0' cellspacing='0' height='100%'>");
@@ -134,13 +134,13 @@ namespace BlogWiki.Poc.WebControls
             string strTotalCnt = string.Empty;
             string strTodayCnt = string.Empty;
 
-            List<KeyValuePair<string, int>> dicRtnVal = new List<KeyValuePair<string, int>>();
+            List<KeyValuePair<string, int>> dayCntList = new List<KeyValuePair<string, int>>();
 
             if (!ChkProperty)
             {
                 web.Properties.Add(this._CustomProperty, getCreateXML);
                 web.Properties.Update();
-                dicRtnVal.Add(new KeyValuePair<string, int>(DateTime.Now.ToString("dd"), 1));
+                dayCntList.Add(new KeyValuePair<string, int>(DateTime.Now.ToString("dd"), 1));
             }
             else
             {
@@ -178,8 +178,7 @@ namespace BlogWiki.Poc.WebControls
                 }
                 else
                 {
-                    XmlNodeList ChkName;
-                    ChkName = oneDay.SelectNodes(string.Format("user[@name=\"{0}\"]", SPContext.Current.Web.CurrentUser.LoginName));
+                    XmlNodeList ChkName = oneDay.SelectNodes(string.Format("user[@name=\"{0}\"]", SPContext.Current.Web.CurrentUser.LoginName));
 
                     if (ChkName.Count == 0)
                     {
@@ -205,13 +204,13 @@ namespace BlogWiki.Poc.WebControls
                     {
                         string dDate = VisitDays.ChildNodes[i].Attributes["date"].Value.Substring(8, 2);
                         int uVistCount = VisitDays.ChildNodes[i].ChildNodes.Count;
-                        dicRtnVal.Add(new KeyValuePair<string, int>(dDate, uVistCount));
+                        dayCntList.Add(new KeyValuePair<string, int>(dDate, uVistCount));
                     }
                 }
 
             }
 
-            return dicRtnVal;
+            return dayCntList;
         }
 
         public string getCreateXML
