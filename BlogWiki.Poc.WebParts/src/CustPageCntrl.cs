@@ -197,8 +197,8 @@ namespace BlogWiki.Poc.WebParts
                 {
                     int nPrevBlockLastPage;
                     // nPrevBlockLastPage is the last page of the previous block, so the current
-                    // block starts at nPrevBlockLastPage + 1. With width 10, page 10 gives 0 (pages 1-10), and page 11 or 15
-                    // gives 10 (pages 11-20).
+                    // block starts at nPrevBlockLastPage + 1. With width 10, page 10 gives 0
+                    // (pages 1-10), and page 11 or 15 gives 10 (pages 11-20).
                     if ((this.CurrentPage % this.PageWidth) == 0)
                     {
                         nPrevBlockLastPage = ((this.CurrentPage / this.PageWidth) * this.PageWidth) - this.PageWidth;
