@@ -107,7 +107,7 @@ namespace BlogWiki.Poc.WebParts
                 string strJobTitle = string.Empty;
                 string strDepartment = string.Empty;
                 string strProfilePage = string.Empty;
-                string strimgTagClass = string.Empty;
+                string strTagImage = string.Empty;
                 string[] strTags;
                 string strSelectedString;
                 string strBlogPath;
@@ -280,11 +280,11 @@ namespace BlogWiki.Poc.WebParts
                                 //Tag, Category
                                 if (tblResult["BlogTag"] != null || tblResult["BlogCategory"] != null)
                                 {
-                                    strimgTagClass = string.Empty;
+                                    strTagImage = string.Empty;
                                     strSelectedString = string.Empty;
                                     if(_strType.Contains("category"))
                                     {
-                                        strimgTagClass = "search_tag_ico2.gif";
+                                        strTagImage = "search_tag_ico2.gif";
                                         strSelectedString = tblResult["BlogCategory"] != null ? tblResult["BlogCategory"].ToString() : "";
                                         if (strSelectedString != "")
                                         {
@@ -298,7 +298,7 @@ namespace BlogWiki.Poc.WebParts
                                     }
                                     else
                                     {
-                                        strimgTagClass = "search_tag_ico.gif";
+                                        strTagImage = "search_tag_ico.gif";
                                         strSelectedString = tblResult["BlogTag"] != null ? GetSplitTags(tblResult["BlogTag"].ToString()) : "";
                                         string strTag = string.Empty; 
                                         if (strSelectedString != "")
@@ -314,7 +314,7 @@ namespace BlogWiki.Poc.WebParts
 
 
                                     sb.AppendLine("    <tr>");
-                                    sb.AppendLine("        <td height=\"30\" class=\"blog_txt1\"><img src=\"_layouts/images/blog_image/" + strimgTagClass + "\"> " + strSelectedString + "</td>");
+                                    sb.AppendLine("        <td height=\"30\" class=\"blog_txt1\"><img src=\"_layouts/images/blog_image/" + strTagImage + "\"> " + strSelectedString + "</td>");
                                     sb.AppendLine("    </tr>");
                                 }
                                 else

@@ -193,7 +193,7 @@ namespace BlogWiki.Poc.WebParts
                                 // Each content node gives a list ID in "Listid" and an item ID in
                                 // "id".
                                 XmlNodeList xnList = wikiContent.SelectNodes("/Contents/content");
-                                Guid mListId = Guid.Empty;
+                                Guid listId = Guid.Empty;
                                 string sItemID = string.Empty;
                                 SPList pageList = null;
                                 SPListItem li = null;
@@ -205,10 +205,10 @@ namespace BlogWiki.Poc.WebParts
                                     // part.
                                     try
                                     {
-                                        mListId = new Guid(xn.Attributes["Listid"].Value);
+                                        listId = new Guid(xn.Attributes["Listid"].Value);
                                         sItemID = xn.Attributes["id"].Value;
 
-                                        pageList = web.Lists[mListId];
+                                        pageList = web.Lists[listId];
                                         li = SPSCommon.GetItemById(pageList, sItemID);
                                     }
                                     catch
